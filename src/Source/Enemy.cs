@@ -1,0 +1,8 @@
+public enum GobboType
+{
+	Normal,
+	Fast,
+	Slow,
+	Boss,
+	Loot
+}

@@ -1,0 +1,13 @@
+public enum HudElement
+{
+	Health,
+	Time,
+	Level,
+	Wave,
+	GobbosLeft,
+	Spell,
+	Item,
+	Kills,
+	Buttons,
+	ExpBar
+}
