@@ -593,6 +593,80 @@ public void ApplyShamanAttackChainLightning(Enemy enemy, int shockStacksBeforeHi
         ApplyShamanChainLightning(enemy, shockStacksBeforeHit, DamageSource.Resource, true);
 }
 
+public System.Collections.Generic.List<Enemy> ApplyShamanChainLightning(Enemy enemy, int shockStacks, DamageSource source, bool useShockedTargeting)
+{
+    System.Collections.Generic.List<Enemy> chainTargets = new System.Collections.Generic.List<Enemy>();
+    if (enemy == null) return chainTargets;
+
+    int baseDamage = 1 + LegendaryResourceDamageBonus;
+    bool isMaxShock = shockStacks >= 3;
+
+    // At 3 Shock the main target also takes damage and consumes its Shock (Max Shock retains 1).
+    if (isMaxShock)
+    {
+        if (!enemy.IsDead) enemy.TakeDamage(baseDamage, null, source);
+        if (enemy.StatusEffects != null) enemy.StatusEffects.ConsumeShock(hasShamanShockSpread ? 1 : 0);
+    }
+
+    System.Collections.Generic.HashSet<Enemy> hitThisChain = new System.Collections.Generic.HashSet<Enemy>();
+    hitThisChain.Add(enemy);
+    Vector3 linkPos = enemy.transform.position;
+    int jumps = Mathf.Min(shockStacks, 3);
+    for (int jump = 0; jump < jumps; jump++)
+    {
+        // Next link: the nearest enemy not yet hit; with shocked targeting, shocked enemies first.
+        Enemy next = null;
+        bool nextIsShocked = false;
+        float nextDist = ShamanChainRange;
+        foreach (Enemy e in EnemyRegistry.ActiveEnemies)
+        {
+            if (e == null || e.IsDead || !e.gameObject.activeInHierarchy || hitThisChain.Contains(e)) continue;
+            float d = Vector2.Distance(linkPos, e.transform.position);
+            if (d > ShamanChainRange) continue;
+            bool isShocked = useShockedTargeting && e.StatusEffects != null && e.StatusEffects.ShockStacks > 0;
+            if ((isShocked && !nextIsShocked) || (isShocked == nextIsShocked && d < nextDist))
+            {
+                next = e;
+                nextIsShocked = isShocked;
+                nextDist = d;
+            }
+        }
+        if (next == null) break;
+
+        hitThisChain.Add(next);
+        chainTargets.Add(next);
+        Vector3 nextPos = next.transform.position;
+        int jumpDamage = Mathf.Max(1, baseDamage - baseDamage * jump / 3);
+        next.TakeDamage(jumpDamage, null, source);
+        if (VisualSettings.ShowAnimations)
+            CastleGateProjectile.ShowJaggedLightning(linkPos, nextPos, CharacterSelectionData.ShamanThemeColor, 1f);
+        linkPos = nextPos;
+    }
+
+    // Max Shock: add 1 Shock to the last link; if it already had 3, it triggers its own Chain Lightning.
+    if (isMaxShock && hasShamanShockSpread && chainTargets.Count > 0)
+    {
+        Enemy lastLink = chainTargets[chainTargets.Count - 1];
+        if (lastLink != null && !lastLink.IsDead && lastLink.StatusEffects != null)
+        {
+            bool lastLinkWasMax = lastLink.StatusEffects.ShockStacks >= 3;
+            lastLink.StatusEffects.ApplyShock(1, source);
+            if (lastLinkWasMax)
+                ApplyShamanChainLightning(lastLink, lastLink.StatusEffects.ShockStacks, source, useShockedTargeting);
+        }
+    }
+
+    return chainTargets;
+}
+
+public void ApplyShamanOverloadChainLightning(Enemy enemy)
+{
+    if (enemy == null) return;
+
+    // Overload: a free 3-Shock Chain Lightning from the hit enemy.
+    ApplyShamanChainLightning(enemy, 3, DamageSource.Resource, true);
+}
+
 public bool IsShamanSelected => selectionData != null && selectionData.SelectedSpec == "Shaman";
 
 public void ApplyShamanChainLightningFromShockedTargets(System.Collections.Generic.List<Enemy> chainTargets, Enemy excludedTarget = null)

@@ -20,7 +20,7 @@ public partial class PlayerController : MonoBehaviour
     [SerializeField]
     private ActiveSpellId activeSpell = ActiveSpellId.Whirlwind;
     [SerializeField]
-    private UpgradeId chosenSpellId = UpgradeId.Spell_Whirlwind;
+    private UpgradeId chosenSpellId = UpgradeId.Spell_Axe_Whirlwind;
     [SerializeField] private float spellDurationBonus = 0f;
     [SerializeField] private float spellAoeBonus = 0f;
     [SerializeField] private float spellCooldownTimer;
@@ -595,7 +595,7 @@ public partial class PlayerController : MonoBehaviour
         {
             foreach (RunSaveUpgradeData upgData in data.appliedUpgrades)
             {
-                UpgradeId restoredId = upgData.id == (int)UpgradeId.Item_Castle_AoE && upgData.title == "Spell AoE" ? UpgradeId.Spell_AoE : (UpgradeId)upgData.id;
+                UpgradeId restoredId = upgData.id == (int)UpgradeId.Item_CastleBomb && upgData.title == "Spell AoE" ? UpgradeId.Roguelite_SpellAoe : (UpgradeId)upgData.id;
                 UpgradeOption opt = new UpgradeOption((UpgradeCategory)upgData.category, restoredId, upgData.title, upgData.description);
                 opt.level = upgData.level;
                 opt.isMaxLevel = upgData.isMaxLevel;

@@ -24,7 +24,7 @@ public class StatusEffectManager : MonoBehaviour
 
     // Burn
     private int burnStacks = 0; // Now 0 to 2 stacks for thermite
-    private DamageSource burnSource = DamageSource.Fire;
+    private DamageSource burnSource = DamageSource.Resource;
     private float burnDecayTimer = 0f;
     private float burnDurationTimer = 0f;
     private const int MAX_BURN = 2;
@@ -39,7 +39,7 @@ public class StatusEffectManager : MonoBehaviour
     // Shock
     private int shockStacks = 0;
     private float shockTimer = 0f;
-    private DamageSource shockSource = DamageSource.Lightning;
+    private DamageSource shockSource = DamageSource.Resource;
     private const int MAX_SHOCK = 3;
     private const float SHOCK_DURATION = 5f;
 
@@ -339,7 +339,7 @@ public class StatusEffectManager : MonoBehaviour
         {
             var player = GetPlayerController();
             int freezeDmg = damageOverride > 0 ? damageOverride : freezeBaseDmg + (player != null ? freezeBaseDmg * player.LegendaryResourceDamageBonus : 0);
-            enemy.TakeDamage(freezeDmg, null, damageOverride > 0 ? source : DamageSource.Freeze);
+            enemy.TakeDamage(freezeDmg, null, damageOverride > 0 ? source : DamageSource.Resource);
         }
         UpdateMovementSpeedModifier();
 

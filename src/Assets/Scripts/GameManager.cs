@@ -671,7 +671,7 @@ public class GameManager : MonoBehaviour
         if (selectionData != null)
         {
             selectionData.SetSelection((CharacterSelectionData.CharacterClass)data.selectedClass, data.selectedSpec, data.selectedColor);
-            selectionData.SetRunMode(data.isInsaneMode ? CharacterSelectionData.RunMode.Insane : CharacterSelectionData.RunMode.Journey);
+            selectionData.SetRunMode(data.isInsaneMode ? CharacterSelectionData.RunMode.Insane : CharacterSelectionData.RunMode.Normal);
         }
 
         if (player != null)
@@ -2416,7 +2416,7 @@ public class GameManager : MonoBehaviour
             type == CastleProjectileType.Axe || type == CastleProjectileType.Shuriken,
             player.HasItem(UpgradeId.Item_Chain) ? UpgradeId.Item_Chain : player.heldItemId,
             player.HasItem(UpgradeId.Item_Chain) ? player.GetHeldItemLevel(UpgradeId.Item_Chain) : player.heldItemLevel,
-            type == CastleProjectileType.Snowball ? DamageSource.CastleSnowball : DamageSource.CastleAttack);
+            type == CastleProjectileType.Snowball ? DamageSource.CastleSnowball : DamageSource.CastleArrow);
     }
 
     public void AddCastleSecondaryAttack()
@@ -2867,15 +2867,15 @@ public class GameManager : MonoBehaviour
         }
 
         names[(int)DamageSource.Spell] = spellName;
-        names[(int)DamageSource.AutoAttack] = weaponName;
+        names[(int)DamageSource.Secondary] = weaponName;
 
         if (player != null && player.ChosenSpellId != UpgradeId.None)
         {
             UpgradeDatabase.GetSpellOptions(spec, out var spell1, out var spell2);
             if (spell1.id == player.ChosenSpellId)
-                names[(int)DamageSource.HeldItem2] = spell1.title;
+                names[(int)DamageSource.Spell] = spell1.title;
             else if (spell2.id == player.ChosenSpellId)
-                names[(int)DamageSource.HeldItem2] = spell2.title;
+                names[(int)DamageSource.Spell] = spell2.title;
         }
 
         return names;

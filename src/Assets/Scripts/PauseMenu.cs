@@ -795,7 +795,7 @@ public class PauseMenu : MonoBehaviour
 
         if (spellInfoText != null)
         {
-            if (player != null && player.ActiveSpell != PlayerController.ActiveSpellType.None)
+            if (player != null && player.ActiveSpell != PlayerController.ActiveSpellId.None)
             {
                 spellInfoText.text = $"<b>ACTIVE SPELL:</b> {player.ActiveSpell}";
             }

@@ -12,7 +12,7 @@ public partial class PlayerController : MonoBehaviour
 {
     private void CheckSpellInput()
     {
-        if (activeSpell == ActiveSpell.None) return;
+        if (activeSpell == ActiveSpellId.None) return;
 
         if (isAutoMode)
         {
@@ -131,8 +131,8 @@ public partial class PlayerController : MonoBehaviour
         {
             if (!payoffAttacker.IsDead)
             {
-                payoffAttacker.TakeDamage(1 + ResourceDamageBonus, DamageSource: DamageSource.Resource);
-                payoffAttacker.StopForSeconds(1f, DamageSource: DamageSource.Resource);
+                payoffAttacker.TakeDamage(1 + ResourceDamageBonus, source: DamageSource.Resource);
+                payoffAttacker.StopForSeconds(1f, source: DamageSource.Resource);
             }
             payoffAttacker = null;
             UpdatePlayerResourceDisplay();
@@ -361,7 +361,7 @@ public partial class PlayerController : MonoBehaviour
             {
                 Enemy e = hit.GetComponent<Enemy>();
                 if (e != null && e != enemy && !e.IsDead)
-                    e.TakeDamage(2 + SpellDamageBonus, DamageSource: DamageSource.Spell);
+                    e.TakeDamage(2 + SpellDamageBonus, source: DamageSource.Spell);
             }
         }
         if (isStancePrimed)
@@ -402,7 +402,7 @@ public partial class PlayerController : MonoBehaviour
             {
                 Enemy e = hit.GetComponent<Enemy>();
                 if (e != null && e != enemy && !e.IsDead)
-                    e.TakeDamage(1 + SpellDamageBonus, DamageSource: DamageSource.Spell);
+                    e.TakeDamage(1 + SpellDamageBonus, source: DamageSource.Spell);
             }
             ShowAreaDamageIndicator(enemy.transform.position, 2.5f, Color.white);
         }
@@ -420,21 +420,21 @@ public partial class PlayerController : MonoBehaviour
         if (hasAxeSecondaryHandaxe)
         {
             Enemy randomTarget = FindRandomOtherEnemy(enemy);
-            ThrowHandaxeAtEnemy(randomTarget, enemy.transform.position, exclude: enemy);
+            ThrowHandaxeAtEnemy(randomTarget, enemy.transform.position, sourceEnemy: enemy);
         }
 
         // Bow secondary (non-primed): fire a projectile at a random enemy after every hit
         if (hasBowSecondaryArrow)
         {
             Enemy randomTarget = FindRandomOtherEnemy(enemy);
-            ThrowArrowAtEnemy(randomTarget, enemy.transform.position, exclude: enemy);
+            ThrowArrowAtEnemy(randomTarget, enemy.transform.position, sourceEnemy: enemy);
         }
 
         // Dagger secondary: fire a shuriken at a random enemy after every hit
         if (hasDaggerShuriken)
         {
             Enemy randomTarget = FindRandomOtherEnemy(enemy);
-            ThrowShurikenAtEnemy(randomTarget, enemy.transform.position, exclude: enemy);
+            ThrowShurikenAtEnemy(randomTarget, enemy.transform.position, sourceEnemy: enemy);
         }
 
         // Dagger primed shurikens
@@ -443,7 +443,7 @@ public partial class PlayerController : MonoBehaviour
             for (int i = 0; i < daggerShurikenPrimedCount; i++)
             {
                 Enemy randomTarget = FindRandomOtherEnemy(enemy);
-                ThrowShurikenAtEnemy(randomTarget, enemy.transform.position, exclude: enemy);
+                ThrowShurikenAtEnemy(randomTarget, enemy.transform.position, sourceEnemy: enemy);
             }
             daggerShurikenPrimedCount = 0;
         }
@@ -453,14 +453,14 @@ public partial class PlayerController : MonoBehaviour
         if (hasFireCrippleEmber)
         {
             Enemy randomTarget = FindRandomOtherEnemy(enemy);
-            ThrowFireboltAtEnemy(randomTarget, enemy.transform.position, exclude: enemy);
+            ThrowFireboltAtEnemy(randomTarget, enemy.transform.position, sourceEnemy: enemy);
         }
 
         // Shaman secondary: throw a spark at a random enemy after every hit
         if (hasShamanSecondarySpark)
         {
             Enemy randomTarget = FindRandomOtherEnemy(enemy);
-            ThrowSparkAtEnemy(randomTarget, enemy.transform.position, exclude: enemy);
+            ThrowSparkAtEnemy(randomTarget, enemy.transform.position, sourceEnemy: enemy);
         }
 
         // Roguelite secondary: fire a secondary roll after every hit.
@@ -478,13 +478,13 @@ public partial class PlayerController : MonoBehaviour
         if (HasItem(UpgradeId.Item_Payoff) && payoffType == 1)
         {
                 int payoffDmg = rageOverflowBaseDamage + rageOverflowBaseDamage * LegendaryResourceDamageBonus;
-                enemy.TakeDamage(payoffDmg, DamageSource: DamageSource.Resource);
+                enemy.TakeDamage(payoffDmg, source: DamageSource.Resource);
             Collider2D[] hits = Physics2D.OverlapCircleAll(enemy.transform.position, 2.5f);
             foreach (Collider2D hit in hits)
             {
                 Enemy e = hit.GetComponent<Enemy>();
                 if (e != null && e != enemy && !e.IsDead)
-                    e.TakeDamage(payoffDmg, DamageSource: DamageSource.Resource);
+                    e.TakeDamage(payoffDmg, source: DamageSource.Resource);
             }
             ShowAreaDamageIndicator(enemy.transform.position, 2.5f, Color.white);
             payoffType = 0;
@@ -501,7 +501,7 @@ public partial class PlayerController : MonoBehaviour
                 if (e != null && e != enemy && !e.IsDead)
                 {
                     int cleaveDmg = rogueliteCleave + Mathf.FloorToInt(attackDamage * 0.1f * rogueliteCleave);
-                    e.TakeDamage(cleaveDmg, DamageSource: DamageSource.Attack);
+                    e.TakeDamage(cleaveDmg, source: DamageSource.Attack);
                 }
             }
             ShowAreaDamageIndicator(enemy.transform.position, 2f, Color.white);
@@ -516,7 +516,7 @@ public partial class PlayerController : MonoBehaviour
             {
                 Enemy e = hit.GetComponent<Enemy>();
                 if (e != null && e != enemy && !e.IsDead)
-                    e.TakeDamage(overflowDmg, DamageSource: DamageSource.Resource);
+                    e.TakeDamage(overflowDmg, source: DamageSource.Resource);
             }
             ShowAreaDamageIndicator(enemy.transform.position, 2.5f, Color.white);
         }
@@ -528,9 +528,9 @@ public partial class PlayerController : MonoBehaviour
         if (isRageOverflow && hasAxeOverflowHandaxes)
         {
             Enemy t1 = FindRandomOtherEnemy(enemy);
-            if (t1 != null) ThrowHandaxeAtEnemy(t1, enemy.transform.position, exclude: enemy);
+            if (t1 != null) ThrowHandaxeAtEnemy(t1, enemy.transform.position, sourceEnemy: enemy);
             Enemy t2 = FindRandomOtherEnemy(enemy);
-            if (t2 != null) ThrowHandaxeAtEnemy(t2, enemy.transform.position, exclude: enemy);
+            if (t2 != null) ThrowHandaxeAtEnemy(t2, enemy.transform.position, sourceEnemy: enemy);
         }
 
         if (resourceName == "Rage" && !isRageOverflow && !isFocus && currentResource < maxResource)
@@ -580,7 +580,7 @@ public partial class PlayerController : MonoBehaviour
             if (target == null || target.StatusEffects == null) continue;
             if (!target.gameObject.activeInHierarchy) continue;
             Vector3 impactPos = target.transform.position;
-            target.TakeDamage(flatDamage, DamageSource: DamageSource.Resource);
+            target.TakeDamage(flatDamage, source: DamageSource.Resource);
             if (VisualSettings.ShowAnimations)
                 CastleGateProjectile.ShowJaggedLightning(transform.position, impactPos, CharacterSelectionData.ShamanThemeColor, 1f);
             ShowAreaDamageIndicator(impactPos, 0.8f, CharacterSelectionData.ShamanThemeColor);
@@ -621,7 +621,7 @@ public partial class PlayerController : MonoBehaviour
         {
             Enemy e = hit.GetComponent<Enemy>();
             if (e != null && e != exclude && !e.IsDead)
-                e.TakeDamage(damage, DamageSource: DamageSource.Attack);
+                e.TakeDamage(damage, source: DamageSource.Attack);
         }
         ShowAreaDamageIndicator(position, 2.5f, Color.white);
     }

@@ -352,15 +352,15 @@ public class Projectile : MonoBehaviour
                 }
                 if (appliesCold)
                 {
-                    enemy.StatusEffects.ApplyCold(coldAmount, suppressProc: true, sourceType: damageSource);
+                    enemy.StatusEffects.ApplyCold(coldAmount, applyPlayerModifiers: false, source: damageSource);
                 }
                 if (appliesBurn)
                 {
-                    enemy.StatusEffects.ApplyBurn(burnAmount, suppressProc: true, sourceType: damageSource);
+                    enemy.StatusEffects.ApplyBurn(burnAmount, applyPlayerModifiers: false, source: damageSource);
                 }
                 if (appliesPoison)
                 {
-                    enemy.StatusEffects.ApplyPoison(poisonAmount, suppressProc: true, sourceType: damageSource);
+                    enemy.StatusEffects.ApplyPoison(poisonAmount, applyPlayerModifiers: false, source: damageSource);
                 }
             }
             
@@ -519,7 +519,7 @@ public class Projectile : MonoBehaviour
 
                 if (appliesBurn)
                 {
-                    e.StatusEffects.ApplyBurn(1, suppressProc: true, sourceType: DamageSource.Spell);
+                    e.StatusEffects.ApplyBurn(1, applyPlayerModifiers: false, source: DamageSource.Spell);
                 }
             }
         }

@@ -155,7 +155,7 @@ public static class RunBuildSummary
             var chosenOption = aoeOption.id == player.ChosenSpellId ? aoeOption : singleOption.id == player.ChosenSpellId ? singleOption : null;
             sb.AppendLine("<b>SPELL CHOICE:</b> " + (chosenOption != null ? chosenOption.title : player.ChosenSpellId.ToString()));
         }
-        else if (player != null && player.ActiveSpell != Spell.None)
+        else if (player != null && player.ActiveSpell != PlayerController.ActiveSpellId.None)
         {
             sb.AppendLine($"<b>SPELL CHOICE:</b> {player.ActiveSpell}");
         }

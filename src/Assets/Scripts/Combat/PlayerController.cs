@@ -76,6 +76,15 @@ public partial class PlayerController : MonoBehaviour {
         FireTeleportFollowupAttack();
     }
 
+    // Vanish follow-up: fire a primary attack at the nearest enemy within attack range.
+    void FireTeleportFollowupAttack() {
+        Enemy target = FindClosestEnemy();
+        if (target == null || Vector2.Distance(transform.position, target.transform.position) > RangedAutoAttackRange) return;
+
+        Vector2 dir = ((Vector2)target.transform.position - (Vector2)transform.position).normalized;
+        PerformAttack(aimDirectionOverride: dir);
+    }
+
     private void DealVanishPoisonDamage(Enemy enemy) {
         if (enemy == null || enemy.StatusEffects == null) return;
         int stacks = enemy.StatusEffects.ConsumePoison();

@@ -740,6 +740,245 @@ public partial class PlayerController : MonoBehaviour
         }
     }
 
+    private void ThrowHandaxeAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
+    {
+        if (target == null || projectilePrefab == null)
+        {
+            return;
+        }
+
+        if (sourceEnemy != null && target == sourceEnemy)
+        {
+            return;
+        }
+
+        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
+        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
+        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
+        projectileObj.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+
+        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
+        if (renderer != null)
+        {
+            renderer.sprite = handaxe;
+        }
+
+        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
+        if (collider != null && handaxe != null)
+        {
+            collider.size = handaxe.bounds.size;
+        }
+
+        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        if (projectile != null)
+        {
+            projectile.SetDamageSource(DamageSource.Secondary);
+            int handaxeDamage = 2 + rogueliteSecondaryDamage;
+            projectile.Setup(dir, Color.white, handaxeDamage, false, false, true, sourceEnemy);
+            projectile.SetChain(GetSecondaryChainCount());
+            projectile.SetHomingTarget(target.transform);
+        }
+    }
+
+    private void ThrowArrowAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
+    {
+        if (target == null || projectilePrefab == null)
+        {
+            return;
+        }
+
+        if (sourceEnemy != null && target == sourceEnemy)
+        {
+            return;
+        }
+
+        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
+        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
+        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
+        projectileObj.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+
+        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
+        if (renderer != null)
+        {
+            renderer.sprite = arrow;
+        }
+
+        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
+        if (collider != null && arrow != null)
+        {
+            collider.size = arrow.bounds.size;
+        }
+
+        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        if (projectile != null)
+        {
+            projectile.SetDamageSource(DamageSource.Secondary);
+            int arrowDamage = 1 + rogueliteSecondaryDamage;
+            projectile.Setup(dir, Color.white, arrowDamage, false, false, false, sourceEnemy, false, false, false, true);
+            projectile.SetChain(GetSecondaryChainCount() + 1);
+            projectile.SetHomingTarget(target.transform);
+        }
+    }
+
+    private void ThrowShurikenAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
+    {
+        if (target == null || projectilePrefab == null)
+        {
+            return;
+        }
+
+        if (sourceEnemy != null && target == sourceEnemy)
+        {
+            return;
+        }
+
+        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
+        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
+        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
+        projectileObj.transform.localScale = new Vector3(1f, 1f, 1f);
+
+        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
+        if (renderer != null)
+        {
+            renderer.sprite = shuriken;
+        }
+
+        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
+        if (collider != null && shuriken != null)
+        {
+            collider.size = shuriken.bounds.size;
+        }
+
+        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        if (projectile != null)
+        {
+            projectile.SetDamageSource(DamageSource.Secondary);
+            int shurikenDamage = 1 + rogueliteSecondaryDamage;
+            projectile.Setup(dir, Color.white, shurikenDamage, false, false, true, sourceEnemy);
+            projectile.SetStatusEffects(false, false, true, 1, 1, 1, false, 1);
+            projectile.SetChain(GetSecondaryChainCount());
+            projectile.SetHomingTarget(target.transform);
+        }
+    }
+
+    private void ThrowIcicleAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
+    {
+        if (target == null || projectilePrefab == null)
+        {
+            return;
+        }
+
+        if (sourceEnemy != null && target == sourceEnemy)
+        {
+            return;
+        }
+
+        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
+        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
+        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
+        projectileObj.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+
+        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
+        if (renderer != null)
+        {
+            renderer.sprite = icicle;
+        }
+
+        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
+        if (collider != null && icicle != null)
+        {
+            collider.size = icicle.bounds.size;
+        }
+
+        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        if (projectile != null)
+        {
+            projectile.SetDamageSource(DamageSource.Secondary);
+            int icicleDamage = 1 + rogueliteSecondaryDamage;
+            projectile.Setup(dir, Color.white, icicleDamage, false, false, false, sourceEnemy);
+            projectile.SetStatusEffects(true, false, false, 1, 1, 1, false, 1);
+            projectile.SetChain(GetSecondaryChainCount());
+            projectile.SetHomingTarget(target.transform);
+        }
+    }
+
+    private Vector2 RotateDirection(Vector2 dir, float degrees)
+    {
+        return Quaternion.Euler(0f, 0f, degrees) * dir;
+    }
+
+    private void PerformCustomRangedAttack(Vector2 dir, int damage, bool piercing, bool cripple, bool isPlayerPrimary, bool isFocus, bool overrideAngle, bool isChain, bool isArrow = false, bool isRageOverflow = false, bool isForkedLightningAttack = false, bool isShamanOverloadChainLightningAttack = false, bool isShamanDischargeAttack = false, bool isStancePrimed = false, bool isBattleShoutPrimed = false, bool isSplitPrimed = false, bool isChainPrimed = false, bool isSplashPrimed = false, bool isExplosiveShot = false, bool isCritPrimed = false, bool isFrenzyRampage = false, DamageSource source = DamageSource.Attack, float projectileLifetime = DefaultProjectileLifetime)
+    {
+        if (projectilePrefab == null)
+        {
+            return;
+        }
+
+        string spec = selectionData != null ? selectionData.SelectedSpec : null;
+        Sprite attackSprite = arrow;
+        if (!isArrow)
+        {
+            switch (spec)
+            {
+                case "Axe":
+                    attackSprite = axeattack;
+                    break;
+                case "Shield":
+                    attackSprite = shieldattack;
+                    break;
+                case "Dagger":
+                    attackSprite = daggerattack;
+                    break;
+                case "Fire":
+                    attackSprite = ember;
+                    break;
+                case "Frost":
+                    attackSprite = icicle;
+                    break;
+                case "Shaman":
+                    attackSprite = spark2 != null ? spark2 : spark;
+                    break;
+            }
+        }
+
+        Vector2 attackDir = dir.normalized;
+        Vector3 spawnPos = transform.position + (Vector3)(attackDir * 0.7f);
+        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
+        projectileObj.transform.localScale = (!isArrow && spec == "Shaman") ? new Vector3(0.75f, 0.75f, 1f) : new Vector3(1.5f, 1.5f, 1f);
+
+        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
+        if (renderer != null)
+        {
+            renderer.sprite = attackSprite;
+        }
+
+        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
+        if (collider != null && attackSprite != null)
+        {
+            collider.size = attackSprite.bounds.size;
+        }
+
+        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        if (projectile == null)
+        {
+            return;
+        }
+
+        projectile.SetDamageSource(source);
+        projectile.SetLifetime(projectileLifetime);
+        projectile.Setup(attackDir, Color.white, damage, piercing, cripple, !isArrow && spec == "Axe", null, isPlayerPrimary, isFocus, overrideAngle, isArrow, isChain, false, isRageOverflow, isStancePrimed, isBattleShoutPrimed, isSplitPrimed, isChainPrimed, isSplashPrimed, isExplosiveShot, isCritPrimed, isFrenzyRampage, false, false, 0f, isForkedLightningAttack, isShamanOverloadChainLightningAttack, isShamanDischargeAttack);
+
+        if (source == DamageSource.Attack && HasItem(UpgradeId.Item_Status) && heldItemStatus > 0)
+        {
+            ApplyStatusToProjectile(projectile, heldItemStatus);
+        }
+
+        if (source == DamageSource.Attack && IsShamanSelected)
+        {
+            projectile.SetShockStatus(1);
+        }
+    }
+
     #region Auto Attack
 
     private void CheckAttackInput()

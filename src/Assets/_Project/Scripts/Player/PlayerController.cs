@@ -557,7 +557,7 @@ public partial class PlayerController : MonoBehaviour
 
   private void LateUpdate()
   {
-    bool useNumberOnlyResource = this.UseNumberOnlyResource;
+    bool useNumberOnlyResource = PlayerController.UseNumberOnlyResource;
     if (this.currentResource == this.lastDisplayedResource && this.maxResource == this.lastDisplayedMaxResource && !(this.resourceName != this.lastDisplayedResourceName) && useNumberOnlyResource == this.lastDisplayedNumberOnly)
       return;
     this.UpdatePlayerResourceDisplay();
