@@ -13,27 +13,11 @@ public class AreaDamageIndicator : MonoBehaviour
     // Same as the castle bomb blast.
     public static readonly Color ExplosionColor = new Color(1f, 0.3f, 0.05f, 1f);
 
-    private static Sprite s_boxSprite;
 
     private SpriteRenderer spriteRenderer;
     private Color tint;
     private Vector3 baseScale;
     private float elapsed;
-
-    private static Sprite GetBoxSprite()
-    {
-        if (s_boxSprite == null)
-        {
-            Texture2D tex = Texture2D.whiteTexture;
-            s_boxSprite = Sprite.Create(
-                tex,
-                new Rect(0, 0, tex.width, tex.height),
-                new Vector2(0.5f, 0.5f),
-                tex.width
-            );
-        }
-        return s_boxSprite;
-    }
 
     public static void Show(Vector3 position, float radius, Color color, Sprite sprite = null)
     {
@@ -43,7 +27,7 @@ public class AreaDamageIndicator : MonoBehaviour
         go.transform.position = position;
 
         SpriteRenderer sr = go.AddComponent<SpriteRenderer>();
-        sr.sprite = sprite != null ? sprite : GetBoxSprite();
+        sr.sprite = sprite != null ? sprite : Glacier.GetBoxSprite();
         sr.color = new Color(color.r, color.g, color.b, color.a * StartAlpha);
         sr.sortingOrder = 15;
 

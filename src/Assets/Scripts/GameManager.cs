@@ -2866,7 +2866,7 @@ public class GameManager : MonoBehaviour
             weaponName = "Icicle";
         }
 
-        names[(int)DamageSource.Spell] = spellName;
+        names[(int)DamageSource.Resource] = spellName;
         names[(int)DamageSource.Secondary] = weaponName;
 
         if (player != null && player.ChosenSpellId != UpgradeId.None)

@@ -742,164 +742,78 @@ public partial class PlayerController : MonoBehaviour
 
     private void ThrowHandaxeAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
     {
-        if (target == null || projectilePrefab == null)
-        {
-            return;
-        }
-
-        if (sourceEnemy != null && target == sourceEnemy)
-        {
-            return;
-        }
-
-        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
-        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
-        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
-        projectileObj.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
-
-        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
-        if (renderer != null)
-        {
-            renderer.sprite = handaxe;
-        }
-
-        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
-        if (collider != null && handaxe != null)
-        {
-            collider.size = handaxe.bounds.size;
-        }
-
-        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        Projectile projectile = LaunchSecondaryAtEnemy(target, originPos, sourceEnemy, handaxe, 1.5f, out Vector2 dir);
         if (projectile != null)
         {
-            projectile.SetDamageSource(DamageSource.Secondary);
-            int handaxeDamage = 2 + rogueliteSecondaryDamage;
-            projectile.Setup(dir, Color.white, handaxeDamage, false, false, true, sourceEnemy);
+            projectile.Setup(dir, Color.white, 2 + rogueliteSecondaryDamage, false, false, true, sourceEnemy);
             projectile.SetChain(GetSecondaryChainCount());
-            projectile.SetHomingTarget(target.transform);
         }
     }
 
     private void ThrowArrowAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
     {
-        if (target == null || projectilePrefab == null)
-        {
-            return;
-        }
-
-        if (sourceEnemy != null && target == sourceEnemy)
-        {
-            return;
-        }
-
-        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
-        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
-        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
-        projectileObj.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
-
-        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
-        if (renderer != null)
-        {
-            renderer.sprite = arrow;
-        }
-
-        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
-        if (collider != null && arrow != null)
-        {
-            collider.size = arrow.bounds.size;
-        }
-
-        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        Projectile projectile = LaunchSecondaryAtEnemy(target, originPos, sourceEnemy, arrow, 1.5f, out Vector2 dir);
         if (projectile != null)
         {
-            projectile.SetDamageSource(DamageSource.Secondary);
-            int arrowDamage = 1 + rogueliteSecondaryDamage;
-            projectile.Setup(dir, Color.white, arrowDamage, false, false, false, sourceEnemy, false, false, false, true);
+            projectile.Setup(dir, Color.white, 1 + rogueliteSecondaryDamage, false, false, false, sourceEnemy, false, false, false, true);
             projectile.SetChain(GetSecondaryChainCount() + 1);
-            projectile.SetHomingTarget(target.transform);
         }
     }
 
     private void ThrowShurikenAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
     {
-        if (target == null || projectilePrefab == null)
-        {
-            return;
-        }
-
-        if (sourceEnemy != null && target == sourceEnemy)
-        {
-            return;
-        }
-
-        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
-        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
-        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
-        projectileObj.transform.localScale = new Vector3(1f, 1f, 1f);
-
-        SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
-        if (renderer != null)
-        {
-            renderer.sprite = shuriken;
-        }
-
-        BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
-        if (collider != null && shuriken != null)
-        {
-            collider.size = shuriken.bounds.size;
-        }
-
-        Projectile projectile = projectileObj.GetComponent<Projectile>();
+        Projectile projectile = LaunchSecondaryAtEnemy(target, originPos, sourceEnemy, shuriken, 1f, out Vector2 dir);
         if (projectile != null)
         {
-            projectile.SetDamageSource(DamageSource.Secondary);
-            int shurikenDamage = 1 + rogueliteSecondaryDamage;
-            projectile.Setup(dir, Color.white, shurikenDamage, false, false, true, sourceEnemy);
+            projectile.Setup(dir, Color.white, 1 + rogueliteSecondaryDamage, false, false, true, sourceEnemy);
             projectile.SetStatusEffects(false, false, true, 1, 1, 1, false, 1);
             projectile.SetChain(GetSecondaryChainCount());
-            projectile.SetHomingTarget(target.transform);
         }
     }
 
     private void ThrowIcicleAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy = null)
     {
-        if (target == null || projectilePrefab == null)
+        Projectile projectile = LaunchSecondaryAtEnemy(target, originPos, sourceEnemy, icicle, 1.5f, out Vector2 dir);
+        if (projectile != null)
         {
-            return;
+            projectile.Setup(dir, Color.white, 1 + rogueliteSecondaryDamage, false, false, false, sourceEnemy);
+            projectile.SetStatusEffects(true, false, false, 1, 1, 1, false, 1);
+            projectile.SetChain(GetSecondaryChainCount());
+        }
+    }
+
+    // A spec's secondary, homing from originPos at target with the spec's sprite; the caller sets its damage and effects.
+    private Projectile LaunchSecondaryAtEnemy(Enemy target, Vector3 originPos, Enemy sourceEnemy, Sprite sprite, float scale, out Vector2 dir)
+    {
+        dir = Vector2.zero;
+        if (target == null || projectilePrefab == null || (sourceEnemy != null && target == sourceEnemy))
+        {
+            return null;
         }
 
-        if (sourceEnemy != null && target == sourceEnemy)
-        {
-            return;
-        }
-
-        Vector2 dir = (Vector2)(target.transform.position - originPos).normalized;
-        Vector3 spawnPos = originPos + (Vector3)(dir * 0.7f);
-        GameObject projectileObj = Instantiate(projectilePrefab, spawnPos, Quaternion.identity);
-        projectileObj.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
+        dir = (Vector2)(target.transform.position - originPos).normalized;
+        GameObject projectileObj = Instantiate(projectilePrefab, originPos + (Vector3)(dir * 0.7f), Quaternion.identity);
+        projectileObj.transform.localScale = new Vector3(scale, scale, 1f);
 
         SpriteRenderer renderer = projectileObj.GetComponent<SpriteRenderer>();
         if (renderer != null)
         {
-            renderer.sprite = icicle;
+            renderer.sprite = sprite;
         }
 
         BoxCollider2D collider = projectileObj.GetComponent<BoxCollider2D>();
-        if (collider != null && icicle != null)
+        if (collider != null && sprite != null)
         {
-            collider.size = icicle.bounds.size;
+            collider.size = sprite.bounds.size;
         }
 
         Projectile projectile = projectileObj.GetComponent<Projectile>();
         if (projectile != null)
         {
             projectile.SetDamageSource(DamageSource.Secondary);
-            int icicleDamage = 1 + rogueliteSecondaryDamage;
-            projectile.Setup(dir, Color.white, icicleDamage, false, false, false, sourceEnemy);
-            projectile.SetStatusEffects(true, false, false, 1, 1, 1, false, 1);
-            projectile.SetChain(GetSecondaryChainCount());
             projectile.SetHomingTarget(target.transform);
         }
+        return projectile;
     }
 
     private Vector2 RotateDirection(Vector2 dir, float degrees)

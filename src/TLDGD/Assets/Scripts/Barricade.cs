@@ -11,7 +11,6 @@ public class Barricade : MonoBehaviour
     private const float BlastRadius = 2.5f;
 
     private static readonly List<Barricade> activeBarricades = new List<Barricade>();
-    private static Sprite s_boxSprite;
 
     private int currentHealth;
     private float timer;
@@ -20,21 +19,6 @@ public class Barricade : MonoBehaviour
     private bool blastOnDestroy;
     private bool isBroken;
 
-    private static Sprite GetBoxSprite()
-    {
-        if (s_boxSprite == null)
-        {
-            Texture2D tex = Texture2D.whiteTexture;
-            s_boxSprite = Sprite.Create(
-                tex,
-                new Rect(0, 0, tex.width, tex.height),
-                new Vector2(0.5f, 0.5f),
-                tex.width
-            );
-        }
-        return s_boxSprite;
-    }
-
     public static void Spawn(Vector3 pos, int hp, float duration, int damage, bool stopOnEnemies, bool fastConstruction)
     {
         GameObject go = new GameObject("Barricade");
@@ -42,7 +26,7 @@ public class Barricade : MonoBehaviour
         go.transform.localScale = new Vector3(0.35f, 1.4f, 1f);
 
         SpriteRenderer sr = go.AddComponent<SpriteRenderer>();
-        sr.sprite = GetBoxSprite();
+        sr.sprite = Glacier.GetBoxSprite();
         sr.color = new Color(0.45f, 0.25f, 0.1f, 1f);
         sr.sortingOrder = 5;
 

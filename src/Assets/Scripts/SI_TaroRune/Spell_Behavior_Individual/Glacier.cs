@@ -30,7 +30,7 @@ public class Glacier : MonoBehaviour
     private Transform durFillTransform;
     private static Sprite s_boxSprite;
 
-    private static Sprite GetBoxSprite()
+    internal static Sprite GetBoxSprite()
     {
         if (s_boxSprite == null)
         {

@@ -30,22 +30,6 @@ public class HydraCompanion : MonoBehaviour
 
     private float initialBarWidth = 1.2f;
     private Transform durFillTransform;
-    private static Sprite s_boxSprite;
-
-    private static Sprite GetBoxSprite()
-    {
-        if (s_boxSprite == null)
-        {
-            Texture2D tex = Texture2D.whiteTexture;
-            s_boxSprite = Sprite.Create(
-                tex,
-                new Rect(0, 0, tex.width, tex.height),
-                new Vector2(0.5f, 0.5f),
-                tex.width
-            );
-        }
-        return s_boxSprite;
-    }
 
     public void Setup(Vector3 pos, MinionType type, float duration, GameObject projectilePrefab, Sprite sprite, int spellDamageBonus, float aoeBonus, bool maelstromTotem, bool powerTotem)
     {
@@ -71,7 +55,7 @@ public class HydraCompanion : MonoBehaviour
 
     private void CreateDurationBar()
     {
-        Sprite boxSprite = GetBoxSprite();
+        Sprite boxSprite = Glacier.GetBoxSprite();
         GameObject containerObj = new GameObject("DurContainer");
         containerObj.transform.SetParent(transform, false);
         containerObj.transform.localPosition = new Vector3(0f, 1f, 0f);
