@@ -117,6 +117,10 @@ static class Scenes
         Set(game, "selectionData", selection);
         Transform gameOver = Set(game, "gameOverPanel", Node(hud, "gameOverPanel").gameObject).transform;
         Fill(game, gameOver, "gameOverStatsText", "restartButton", "returnToMenuButton");
+        // The auto button carries its own label, image and outline.
+        Button auto = Set(game, "autoModeToggleButton", NewButton(hud, "autoModeToggleButton", "autoModeToggleText"));
+        Set(game, "autoModeToggleImage", auto.GetComponent<Image>());
+        Set(game, "autoModeToggleOutline", auto.gameObject.AddComponent<Outline>());
         Fill(game, hud);
 
         // Starts active: its Awake must run at load (it hides the panel), before the first draft.
@@ -132,6 +136,9 @@ static class Scenes
         Set(pause, "player", player);
         Set(pause, "selectionData", selection);
         Set(pause, "bgmAudioSource", bgm);
+        Set(pause, "fieldBgmClip", silence);
+        Set(pause, "menuBgmClip", new AudioClip { name = "MenuTheme" });
+        Set(pause, "dungeonBgmClip", new AudioClip { name = "DungeonTheme" });
         Fill(pause, pause.transform, "menuButton", "weatherShadowImage");
         WikiManager wiki = Set(pause, "wikiManager", Wiki(pause.transform));
         Set(pause, "closeWikiButton", Get<Button>(wiki, "closeWikiButton"));

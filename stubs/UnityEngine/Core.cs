@@ -306,7 +306,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : Engine.roots.IndexOf(owner);
 
         public Vector3 TransformPoint(Vector3 p)
         {
