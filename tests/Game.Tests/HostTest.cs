@@ -8,6 +8,7 @@ public abstract class HostTest : GameTest, IDisposable
 {
     protected HostTest()
     {
+        UnityEngine.Random.InitState(1);
         Host.Start();
     }
 
