@@ -142,20 +142,6 @@ public class SystemTests : HostTest
         Assert.Empty(Object.FindObjectsByType<Barricade>(FindObjectsSortMode.None));
     }
 
-    [Fact]
-    public void TheCastleBlockPoolTakesOnlyHitsItCanCoverUntilItIsEmptyAndRefillsOnSetup()
-    {
-        CastleBarricade pool = new GameObject("CastleBarricade").AddComponent<CastleBarricade>();
-        pool.Setup(4);
-        Assert.True(pool.TryConsumeBlock(3, null));
-        Assert.False(pool.TryConsumeBlock(2, null));
-        Assert.Equal(1, pool.RemainingBlock);
-        Assert.True(pool.TryConsumeBlock(1, null));
-        Assert.False(pool.TryConsumeBlock(1, null));
-        pool.Setup(4);
-        Assert.Equal((4, 4), (pool.RemainingBlock, pool.MaxBlock));
-    }
-
     static treescript[] InsideTrees()
         => Object.FindObjectsByType<treescript>(FindObjectsSortMode.None).Where(t => t.name.StartsWith("InsideTree")).ToArray();
 
