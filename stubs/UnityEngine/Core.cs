@@ -905,7 +905,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsDefined(typeof(NoCopyAttribute)) || f.IsInitOnly && !engine) continue;
-                    if (!engine && (f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || !Serializable(f.FieldType))) continue;
+                    if (!engine && (f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || !Serializable(f.FieldType))) continue;
                     object value = f.GetValue(from);
                     if (engine && value != null && !(value is Object) && !(value is UnityEventBase) && !f.FieldType.IsValueType
                         && !(value is string) && !(value is IList) && value.GetType().Assembly != engineAssembly) continue;
