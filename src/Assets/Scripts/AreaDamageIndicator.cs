@@ -13,7 +13,6 @@ public class AreaDamageIndicator : MonoBehaviour
     // Same as the castle bomb blast.
     public static readonly Color ExplosionColor = new Color(1f, 0.3f, 0.05f, 1f);
 
-
     private SpriteRenderer spriteRenderer;
     private Color tint;
     private Vector3 baseScale;
