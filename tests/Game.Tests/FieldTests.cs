@@ -8,12 +8,10 @@ public class FieldTests : HostTest
 {
     static GameManager Game => GameManager.Instance;
 
-    static Enemy[] Gobbos() => Object.FindObjectsByType<Enemy>(FindObjectsSortMode.None).Where(e => !e.IsDead).ToArray();
 
     // From the first line of the damage meter down to the end of its table.
     static string Meter(string shown) => Regex.Match(shown, @"damageMeterText: [\s\S]*?</align></size></align>").Value;
 
-    static string Aim(Enemy e) => string.Format(System.Globalization.CultureInfo.InvariantCulture, "mouse {0} {1}", e.transform.position.x, e.transform.position.y);
 
     // Waits until the run's clock reads the given time, at the current game speed.
     static string Wait(float time) => string.Format(System.Globalization.CultureInfo.InvariantCulture, "wait {0}", (time - Game.TotalGameTime) / Time.timeScale);

@@ -1,15 +1,12 @@
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
 public class MoveAndAttackTests : HostTest
 {
-    static Enemy[] Gobbos() => Object.FindObjectsByType<Enemy>(FindObjectsSortMode.None).Where(e => !e.IsDead).ToArray();
 
     static int Projectiles() => Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Length;
 
-    static string Aim(Enemy e) => string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", e.transform.position.x, e.transform.position.y);
 
     static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.3f, expected + 0.3f);
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -23,13 +22,13 @@ public class SpellTests : HostTest
     public void TheSpellPickedInTheLevelOneDraftCastsOnRightClickEKOrAutoAndItsCooldownRunsOnTheHud(string spec, int card, string cast, string spell, string madeObject)
     {
         StartRun(spec);
-        Combat.PickStartingItem(Run);
+        PickStartingItem();
         PlayUntil("CLASS DRAFT (LEVEL 1)");
         Run("click card" + card, "click confirmButton", "click autoModeToggleButton", "wait 10");
         Assert.Equal($"spellStatusText: SPELL [{spell}]: READY", Hud("spellStatusText"));
         Enemy target = GobboAwayFrom(Find<PlayerController>());
         int[] before = Named(madeObject);
-        Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", target.transform.position.x, target.transform.position.y));
+        Run(Aim(target));
         Run(cast == "auto" ? new[] { "click autoModeToggleButton" } : cast == "rmb" ? new[] { "rmb" } : new[] { "hold " + cast, "wait 0.02", "release " + cast });
         bool made = Named(madeObject).Except(before).Any();
         Assert.Equal($"spellStatusText: SPELL [{spell}]: 10.0s", Hud("spellStatusText"));
@@ -71,7 +70,7 @@ public class SpellTests : HostTest
         }
 
         Play(until: () => Hud("headerText").Contains("ITEM DRAFT"));
-        Combat.PickStartingItem(Run);
+        PickStartingItem();
         player.ApplyHeldItem(held, 0);
         Play(until: () => filled && PaidOff() && Ledger(DamageSource.Secondary) > 0 && primedAttackFired);
 
@@ -157,16 +156,6 @@ public class SpellTests : HostTest
         Assert.Equal(1, lastLink.StatusEffects.ShockStacks);
     }
 
-    void PlayUntil(string shown) => Combat.PlayUntil(Run, shown);
-
-    string Hud(string name) => Combat.Hud(Run, name);
-
-    static Enemy[] Gobbos() => Combat.Gobbos();
-
-    static int Ledger(DamageSource source) => Combat.Ledger(source);
-
-    static Enemy Gobbo(float x) => Combat.Gobbo(x);
-
     static int[] Health(params Enemy[] gobbos) => gobbos.Select(e => e.CurrentHealth).ToArray();
 
     static int[] Named(string objectName)
@@ -194,40 +183,5 @@ public class SpellTests : HostTest
             case "Cold": return statuses.Select(s => s.IsFrozen ? 4 : s.ColdStacks).DefaultIfEmpty().Max();
             default: return player.CurrentResource;
         }
-    }
-}
-
-// Helpers shared by SpellTests and SystemTests.
-static class Combat
-{
-    public static void PlayUntil(System.Func<string[], string> run, string shown)
-    {
-        for (int second = 0; second < 120 && !run(new[] { "show" }).Contains(shown); second++) run(new[] { "wait 1" });
-        Assert.Contains(shown, run(new[] { "show" }));
-    }
-
-    // Kills the loot gobbo and takes the first offered item that is not a pet into slot 1: a pet would go on
-    // killing gobbos, and finishing levels, while a test has auto mode off.
-    public static void PickStartingItem(System.Func<string[], string> run)
-    {
-        PlayUntil(run, "ITEM DRAFT");
-        string[] items = run(new[] { "show" }).Split('\n').Where(l => l.StartsWith("titleText:")).ToArray();
-        run(new[] { "click card" + (1 + System.Array.FindIndex(items, l => !l.Contains("Pet"))), "click ReplaceItem1Button" });
-    }
-
-    public static string Hud(System.Func<string[], string> run, string name)
-        => run(new[] { "show" }).Split('\n').FirstOrDefault(l => l.StartsWith(name + ":")) ?? "";
-
-    public static Enemy[] Gobbos() => Object.FindObjectsByType<Enemy>(FindObjectsSortMode.None).Where(e => !e.IsDead).ToArray();
-
-    public static int Ledger(DamageSource source) => RunStats.ExportDamage()[(int)source] + RunStats.ExportCC()[(int)source];
-
-    // A 100 HP gobbo on a quiet row near the bottom of the field, made from the scene's gobbo template.
-    public static Enemy Gobbo(float x, GobboType type = GobboType.Normal)
-    {
-        Enemy template = Object.FindObjectsByType<Enemy>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(e => e.name == "Goblin");
-        Enemy gobbo = Object.Instantiate(template, new Vector3(x, -7f, 0f), Quaternion.identity);
-        gobbo.Setup(100, 1, 1f, type);
-        return gobbo;
     }
 }

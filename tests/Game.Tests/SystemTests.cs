@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -21,7 +20,7 @@ public class SystemTests : HostTest
     public void EachSystemGateWithItsItemHurtsGobbosAndTheirStatusesShowOnThem(UpgradeId gate, UpgradeId item, DamageSource source, string status)
     {
         StartRun("Frost");
-        Combat.PickStartingItem(Run);
+        PickStartingItem();
         PlayerController player = Find<PlayerController>();
         player.ApplyUpgrade(UpgradeDatabase.GetRogueliteOptions("Frost", UpgradeId.None).Single(o => o.id == gate));
         player.ApplyHeldItem(UpgradeDatabase.GetItemOption(item, "Frost", UpgradeId.None), 0);
@@ -30,7 +29,7 @@ public class SystemTests : HostTest
         for (int step = 0; step < 300 && !(statusShown && RunStats.ExportDamage()[(int)source] > 0); step++)
         {
             Run("wait 0.1");
-            statusShown |= Combat.Gobbos().Any(e => e.transform.Find("StatusText").GetComponent<TextMeshPro>().text.Contains(status));
+            statusShown |= Gobbos().Any(e => StatusText(e).Contains(status));
         }
         Assert.True(RunStats.ExportDamage()[(int)source] > 0);
         Assert.True(statusShown);
@@ -40,14 +39,14 @@ public class SystemTests : HostTest
     public void InsideTreesGrowAfterEachLevelAndClickingOneTwiceBlastsTheGobbosOnIt()
     {
         StartRun();
-        Combat.PickStartingItem(Run);
+        PickStartingItem();
         // No draft offers the tree gate (jobs.md §2.10), so the upgrade is applied as a draft would.
         Find<PlayerController>().ApplyUpgrade(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_TreeGate, "Trees", "Trees grow after each level."));
         Assert.Empty(InsideTrees());
-        Combat.PlayUntil(Run, "CLASS DRAFT (LEVEL 1)");
+        PlayUntil("CLASS DRAFT (LEVEL 1)");
         treescript first = Assert.Single(InsideTrees());
         Run("click card1", "click confirmButton");
-        Combat.PlayUntil(Run, "CLASS DRAFT (LEVEL 2)");
+        PlayUntil("CLASS DRAFT (LEVEL 2)");
         Assert.Contains(InsideTrees(), tree => tree != first);
 
         // With auto mode off, shots still flying may finish level 3 and open its draft too.
@@ -55,7 +54,7 @@ public class SystemTests : HostTest
         while (Run("show").Contains("CLASS DRAFT")) Run("click card1", "click confirmButton");
         (treescript planted, Enemy gobbo) = GobboOnAPlantedInsideTree();
         int blasted = RunStats.ExportDamage()[(int)DamageSource.Other];
-        Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", gobbo.transform.position.x, gobbo.transform.position.y), "lmb");
+        Run(Aim(gobbo), "lmb");
         Assert.Equal(blasted, RunStats.ExportDamage()[(int)DamageSource.Other]);
         Run("lmb", "wait 1");
         Assert.True(RunStats.ExportDamage()[(int)DamageSource.Other] >= blasted + 5);
@@ -67,7 +66,7 @@ public class SystemTests : HostTest
     public void StatusStacksStopAtTheirCapsAndSlowTheGobboAndTheFifthColdFreezesItButOnlyCripplesABoss()
     {
         StartRun();
-        Enemy gobbo = Combat.Gobbo(0f), boss = Combat.Gobbo(4f, GobboType.Boss);
+        Enemy gobbo = Gobbo(0f), boss = Gobbo(4f, GobboType.Boss);
         StatusEffectManager status = gobbo.StatusEffects;
         status.ApplyPoison(5);
         status.ApplyBurn(5);
@@ -93,7 +92,7 @@ public class SystemTests : HostTest
     {
         StartRun();
         Run("click autoModeToggleButton");
-        Enemy gobbo = Combat.Gobbo(4f);
+        Enemy gobbo = Gobbo(4f);
         StatusEffectManager status = gobbo.StatusEffects;
         status.ApplyFreeze();
         status.ApplyBurn(2);
@@ -120,7 +119,7 @@ public class SystemTests : HostTest
         StartRun();
         Run("click autoModeToggleButton");
         Barricade.Spawn(new Vector3(0f, -7f, 0f), 2, 10f, 1, false, false);
-        Enemy gobbo = Combat.Gobbo(0.5f);
+        Enemy gobbo = Gobbo(0.5f);
         Run("wait 0.1");
         Assert.Equal((99, 0.5f), (gobbo.CurrentHealth, gobbo.transform.position.x));
         Assert.Single(Object.FindObjectsByType<Barricade>(FindObjectsSortMode.None));
@@ -131,7 +130,7 @@ public class SystemTests : HostTest
         Assert.True(gobbo.transform.position.x < 0.5f);
 
         Barricade.Spawn(new Vector3(6f, -7f, 0f), 5, 10f, 1, false, false);
-        Enemy boss = Combat.Gobbo(6.5f, GobboType.Boss);
+        Enemy boss = Gobbo(6.5f, GobboType.Boss);
         Run("wait 0.1");
         Assert.Equal(99, boss.CurrentHealth);
         Assert.Empty(Object.FindObjectsByType<Barricade>(FindObjectsSortMode.None));
@@ -153,7 +152,7 @@ public class SystemTests : HostTest
     {
         Enemy gobbo = null;
         for (int step = 0; step < 60; step++, Run("wait 0.5"))
-            if ((gobbo = Combat.Gobbos().FirstOrDefault(e => e.GobboType == GobboType.Normal && e.CurrentHealth == e.MaxHealth && e.transform.position.x > 4f && e.transform.position.x < 12f)) != null) break;
+            if ((gobbo = Gobbos().FirstOrDefault(e => e.GobboType == GobboType.Normal && e.CurrentHealth == e.MaxHealth && e.transform.position.x > 4f && e.transform.position.x < 12f)) != null) break;
         Assert.NotNull(gobbo);
         treescript[] grown = InsideTrees();
         treespawner.Instance.SpawnInsideAt(gobbo.transform.position + Vector3.left * 1.5f);
