@@ -64,6 +64,9 @@ public class MenuAndRunEndTests : HostTest
         Run("click SpecButton_Axe", "click readyButton");
         Assert.True(music == null);
         Assert.Null(Find<PersistentMenuAudio>());
+        AudioSource bgm = GameObject.Find("BGM").GetComponent<AudioSource>();
+        Assert.True(bgm.isPlaying);
+        Assert.Equal(0.2f, bgm.volume, 3);
     }
 
     [Fact]

@@ -197,6 +197,7 @@ public class PauseMenu : MonoBehaviour
             UpdateVolumeLabel(AudioManager.VolumePercent);
             volumeSlider.onValueChanged.RemoveAllListeners();
             volumeSlider.onValueChanged.AddListener(OnVolumeSliderChanged);
+            AudioManager.ApplyVolumeToAllSources();
         }
 
         if (switchBgmButton != null)
