@@ -439,7 +439,7 @@ namespace UnityEngine
         internal static bool inFixedStep;
         internal static float frameDelta, unscaledFrameDelta, gameTime, fixedStep = 0.02f;
         public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
-        public static float deltaTime => inFixedStep ? fixedStep * scale : frameDelta;
+        public static float deltaTime => inFixedStep ? fixedStep : frameDelta;
         public static float unscaledDeltaTime => unscaledFrameDelta;
         public static float fixedDeltaTime { get => fixedStep; set => fixedStep = value; }
         public static float time => gameTime;
