@@ -88,7 +88,7 @@ namespace UnityEngine
         {
             string env = Environment.GetEnvironmentVariable("UNITY_PLAYERPREFS_PATH");
             if (!string.IsNullOrEmpty(env)) return env;
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GobboDefense", "PlayerPrefs.txt");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GobboDefense", "PlayerPrefs.txt");
         }
 
         private static Dictionary<string, object> Load()
