@@ -122,6 +122,7 @@ static class Scenes
         Set(game, "autoModeToggleImage", auto.GetComponent<Image>());
         Set(game, "autoModeToggleOutline", auto.gameObject.AddComponent<Outline>());
         Fill(game, hud);
+        NewButton(hud, "boomButton").onClick.AddPersistentListener(new UnityAction(player.UseKillAllGobbos));
 
         // Starts active: its Awake must run at load (it hides the panel), before the first draft.
         UpgradeUI upgrades = Set(game, "upgradeUI", Add<UpgradeUI>(hud, "UpgradeUI"));

@@ -141,6 +141,26 @@ public class SystemTests : HostTest
         Assert.Empty(Object.FindObjectsByType<Barricade>(FindObjectsSortMode.None));
     }
 
+    [Fact]
+    public void TheBoomButtonUsesAChargeToKillEveryGobboButTheBossesAndDoesNothingWithoutOne()
+    {
+        StartRun();
+        PickStartingItem();
+        Run("click autoModeToggleButton");
+        PlayerController player = Find<PlayerController>();
+        Assert.False(player.IsAutoMode);
+        player.ApplyUpgrade(UpgradeDatabase.GetRogueliteOptions("Axe", UpgradeId.None).Single(o => o.id == UpgradeId.Roguelite_KillAllNonBossGobbos));
+        Gobbo(5f);
+        Enemy boss = Gobbo(8f, GobboType.Boss);
+        Run("click boomButton");
+        Assert.Equal(new[] { boss }, Gobbos());
+        Assert.Equal(0, player.killAllGobbosCharges);
+
+        Enemy gobbo = Gobbo(5f);
+        Run("click boomButton");
+        Assert.False(gobbo.IsDead);
+    }
+
     static treescript[] InsideTrees()
         => Object.FindObjectsByType<treescript>(FindObjectsSortMode.None).Where(t => t.name.StartsWith("InsideTree")).ToArray();
 
