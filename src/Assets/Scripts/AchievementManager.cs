@@ -34,7 +34,7 @@ public static class AchievementManager
             return sb.ToString();
         }
 
-        sb.Append("<b>HIGHEST LEVEL COMPLETED</b>\n");
+        sb.Append("<b>HIGHEST LEVEL REACHED</b>\n");
         foreach (string spec in Specs)
         {
             if (PlayerPrefs.HasKey(PREF_BEST_LEVEL_PREFIX + spec))
