@@ -572,15 +572,7 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float volume = 1f;
         public bool isPlaying { get; private set; }
-        [NoCopy] private bool wasActive;
         public void Play() => isPlaying = clip != null;
-        // As in Unity, a source with playOnAwake starts when its object becomes active.
-        internal void Refresh()
-        {
-            bool active = enabled && gameObject.activeInHierarchy;
-            if (active && !wasActive && playOnAwake) Play();
-            wasActive = active;
-        }
         public void Stop() => isPlaying = false;
     }
 
@@ -694,7 +686,8 @@ namespace UnityEngine
                     foreach (Coroutine co in g.components.OfType<MonoBehaviour>().SelectMany(m => m.routines).ToList()) co.done = true;
                 foreach (Component c in g.components.ToList())
                     if (c is MonoBehaviour mb) Refresh(mb);
-                    else if (c is AudioSource source && suspended == 0) source.Refresh();
+                    // As in Unity, a source with playOnAwake starts when its object becomes active: a tree is refreshed only then.
+                    else if (c is AudioSource source && suspended == 0 && g.activeInHierarchy && source.enabled && source.playOnAwake) source.Play();
             }
         }
 
