@@ -63,6 +63,16 @@ public class MoveAndAttackTests : HostTest
     }
 
     [Fact]
+    public void AShotThatDoesNotPierceHurtsOnlyOneOfTwoGobbosItReachesTogether()
+    {
+        StartRun();
+        Run("click autoModeToggleButton");
+        Enemy[] pair = { Gobbo(-4f), Gobbo(-4f) };
+        Run(Aim(pair[0]), "lmb", "wait 1");
+        Assert.Single(pair, e => e.CurrentHealth < e.MaxHealth);
+    }
+
+    [Fact]
     public void AHeldAttackFiresOncePerOneSecondCooldownAndExtraPressesWithinItFireNothing()
     {
         StartRun();

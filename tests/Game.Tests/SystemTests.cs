@@ -63,6 +63,34 @@ public class SystemTests : HostTest
     }
 
     [Fact]
+    public void InAutoModeAnInsideTreeBlastsTheGobboOnItThoughAnotherColliderOverlapsTheTreeFirst()
+    {
+        StartRun();
+        new GameObject("Rock", typeof(BoxCollider2D)).transform.position = new Vector3(0f, -7f, 0f);
+        Enemy gobbo = Gobbo(0f);
+        treespawner.Instance.SpawnInsideAt(new Vector3(0f, -7f, 0f));
+        Run("wait 0.1");
+        Assert.True(Ledger(DamageSource.Other) >= 5);
+        Assert.True(gobbo.MaxHealth - gobbo.CurrentHealth >= 5);
+    }
+
+    [Fact]
+    public void ACastleArrowWithoutAChainEndsOnItsFirstHitThoughTwoGobbosStandWhereItLands()
+    {
+        StartRun();
+        Run("click autoModeToggleButton");
+        Enemy[] pair = { Gobbo(0f), Gobbo(0f) };
+        GameObject arrow = new GameObject("CastleArrow", typeof(CircleCollider2D), typeof(Rigidbody2D));
+        arrow.GetComponent<CircleCollider2D>().isTrigger = true;
+        arrow.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        arrow.transform.position = new Vector3(-0.5f, -7f, 0f);
+        arrow.AddComponent<CastleProjectile>().Setup(Vector2.right, pair[0].transform, 3, false, false);
+        Run("wait 0.5");
+        Assert.Single(pair, e => e.CurrentHealth < e.MaxHealth);
+        Assert.Equal(3, Ledger(DamageSource.CastleArrow));
+    }
+
+    [Fact]
     public void StatusStacksStopAtTheirCapsAndSlowTheGobboAndTheFifthColdFreezesItButOnlyCripplesABoss()
     {
         StartRun();

@@ -2923,7 +2923,8 @@ public class GameManager : MonoBehaviour
                 fastGobbosKilled + slowGobbosKilled);
         }
 
-        SaveRunIfNoCheat();
+        if (!isGameOver) // TriggerGameOver has already recorded the run.
+            SaveRunIfNoCheat();
         if (IsInsaneMode)
             RunSaveManager.ClearSave();
         EndRunWithoutRecordingScore();

@@ -49,6 +49,7 @@ public class Projectile : MonoBehaviour
     private bool isCritPrimed = false;
     private bool isFrenzyRampage = false;
     private bool isChainProjectile = false;
+    private bool isSpent = false;
     private bool isLavaSpawnAttack = false;
     private float lavaSpawnAoeBonus = 0f;
     private bool isFireChain = false;
@@ -283,7 +284,7 @@ public class Projectile : MonoBehaviour
                 float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
                 if (isChainProjectile)
                 {
-                     transform.rotation = Quaternion.Euler(0, 0, angle + 90f);
+                     transform.rotation = Quaternion.Euler(0, 0, angle - 90f);
                 }
                 else
                 {
@@ -316,7 +317,7 @@ public class Projectile : MonoBehaviour
     private void OnTriggerEnter2D(Collider2D collision)
     {
         Enemy enemy = collision.GetComponent<Enemy>();
-        if (enemy != null)
+        if (enemy != null && !isSpent)
         {
             int id = enemy.GetInstanceID();
             if (hitEnemies.Contains(id)) return;
@@ -485,6 +486,7 @@ public class Projectile : MonoBehaviour
 
             if (!isPiercing)
             {
+                isSpent = true;
                 if (Application.isPlaying)
                 {
                     Destroy(gameObject);

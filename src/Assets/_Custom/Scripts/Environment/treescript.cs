@@ -80,15 +80,16 @@ public class treescript : MonoBehaviour
             ContactFilter2D filter = new ContactFilter2D();
             filter.useTriggers = true;
             filter.useLayerMask = false;
-            Collider2D[] results = new Collider2D[1];
+            Collider2D[] results = new Collider2D[32];
             int count = Physics2D.OverlapCollider(myCollider, filter, results);
             
-            if (count > 0)
+            for (int i = 0; i < count; i++)
             {
-                Enemy enemy = results[0].GetComponentInParent<Enemy>();
+                Enemy enemy = results[i].GetComponentInParent<Enemy>();
                 if (enemy != null && !enemy.IsDead)
                 {
                     HandleClick();
+                    break;
                 }
             }
         }

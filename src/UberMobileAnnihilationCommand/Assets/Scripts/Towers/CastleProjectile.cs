@@ -23,6 +23,7 @@ public class CastleProjectile : MonoBehaviour
     private UpgradeId activeItem = UpgradeId.None;
     private int activeItemLevel = 0;
     private int numOfHits = 0;
+    private bool isSpent = false;
     private void OnEnable()
     {
         ProjectileRegistry.Register(this);
@@ -87,7 +88,7 @@ public class CastleProjectile : MonoBehaviour
 
     private void OnTriggerEnter2D(Collider2D collision)
     {
-        Enemy hitEnemy = collision.GetComponent<Enemy>() ?? collision.GetComponentInParent<Enemy>();
+        Enemy hitEnemy = collision.GetComponentInParent<Enemy>();
         if (hitEnemy == null)
         {
             return;
@@ -135,8 +136,8 @@ public class CastleProjectile : MonoBehaviour
 
     private void ResolveHit(Collider2D collision)
     {
-        Enemy enemy = collision.GetComponent<Enemy>() ?? collision.GetComponentInParent<Enemy>();
-        if (enemy == null)
+        Enemy enemy = collision.GetComponentInParent<Enemy>();
+        if (isSpent || enemy == null)
         {
             return;
         }
@@ -178,6 +179,7 @@ public class CastleProjectile : MonoBehaviour
             }
         }
 
+        isSpent = true;
         Destroy(gameObject);
     }
 }
