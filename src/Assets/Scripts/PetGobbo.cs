@@ -11,6 +11,7 @@ public class PetGobbo : MonoBehaviour
     [SerializeField] private float wobbleAngle = 10.0f;
     [SerializeField] private float enemyTargetEdgeDistance = 16f;
     [SerializeField] private Sprite bigSprite;
+    private Sprite smallSprite;
 
     private PlayerController player;
     private int petIndex;
@@ -43,6 +44,7 @@ public class PetGobbo : MonoBehaviour
         spriteRenderer   = GetComponent<SpriteRenderer>();
         if (spriteRenderer == null)
             spriteRenderer = gameObject.AddComponent<SpriteRenderer>();
+        smallSprite = spriteRenderer.sprite;
         attackTimer = Random.Range(0.2f, attackInterval);
     }
 
@@ -63,6 +65,8 @@ public class PetGobbo : MonoBehaviour
         if (isBig && spriteRenderer != null && bigSprite != null
             && spriteRenderer.sprite != bigSprite)
             spriteRenderer.sprite = bigSprite;
+        else if (!isBig && spriteRenderer != null && bigSprite != null && spriteRenderer.sprite == bigSprite)
+            spriteRenderer.sprite = smallSprite;
         #endregion
         #region TARGETING + MOVEMENT
         // re aquire if target is NULL (could be dead)

@@ -599,12 +599,13 @@ public class UpgradeUI : MonoBehaviour
             {
                 if (selectedOptions.Count == requiredSelections)
                 {
-                    confirmButtonText.text = $"PICK {selectedOptions[0].title.ToUpper()} & {selectedOptions[1].title.ToUpper()}";
+                    confirmButtonText.text = "PICK " + string.Join(" & ", selectedOptions.ConvertAll(o => o.title.ToUpper()));
                     confirmButtonText.color = Color.white;
                 }
-                else if (selectedOptions.Count == 1)
+                else if (selectedOptions.Count > 0)
                 {
-                    confirmButtonText.text = "SELECT 1 MORE UPGRADE (1/2)";
+                    int remaining = requiredSelections - selectedOptions.Count;
+                    confirmButtonText.text = $"SELECT {remaining} MORE UPGRADE{(remaining > 1 ? "S" : "")} ({selectedOptions.Count}/{requiredSelections})";
                     confirmButtonText.color = new Color(0.95f, 0.85f, 0.4f, 0.95f);
                 }
                 else

@@ -363,7 +363,7 @@ public partial class PlayerController : MonoBehaviour
         }
         else if (status == 2)
         {
-            projectile.SetStatusEffects(false, false, true, 1, 1, 1, false, 1);
+            projectile.SetStatusEffects(false, false, true, 1, 1, GetHeldItemLevel(UpgradeId.Item_Status) >= 2 ? 2 : 1, false, 1);
         }
         else if (status == 3)
         {

@@ -16,6 +16,7 @@ public class Glacier : MonoBehaviour
     private float currentHealth;
     private PlayerController cachedPlayer;
     private float timer;
+    private bool isDestroyed = false;
     private readonly Dictionary<Enemy, float> attackerDamageTimers = new Dictionary<Enemy, float>();
     private const float AttackerDamageInterval = 1f;
 
@@ -280,6 +281,11 @@ public class Glacier : MonoBehaviour
 
     void DestroyObstacle()
     {
+        if (isDestroyed)
+        {
+            return;
+        }
+        isDestroyed = true;
         ReleaseEnemies();
 
         if (isFrostNovaOnDestroy)

@@ -47,8 +47,8 @@ public class treespawner : MonoBehaviour
             if (y < noTreeMinY || y > noTreeMaxY)
             {
                 Spawn(max.x, y);
-                Spawn(max.x + 0.5f, y + 0.5f);
-                Spawn(max.x + 1f, y + 1f);
+                if (y + 0.5f < noTreeMinY || y > noTreeMaxY) Spawn(max.x + 0.5f, y + 0.5f);
+                if (y + 1f < noTreeMinY || y > noTreeMaxY) Spawn(max.x + 1f, y + 1f);
             }
         }
     }

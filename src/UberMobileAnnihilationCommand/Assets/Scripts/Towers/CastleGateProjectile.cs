@@ -179,7 +179,7 @@ public class CastleGateProjectile : MonoBehaviour
                 continue;
             }
 
-            Enemy enemy = hit.collider.GetComponent<Enemy>() ?? hit.collider.GetComponentInParent<Enemy>();
+            Enemy enemy = hit.collider.GetComponentInParent<Enemy>();
             if (enemy == null || enemy.IsDead || enemy.CurrentHealth <= 0 || !enemy.gameObject.activeInHierarchy)
             {
                 continue;
@@ -213,7 +213,7 @@ public class CastleGateProjectile : MonoBehaviour
                 continue;
             }
 
-            Enemy enemy = hit.collider.GetComponent<Enemy>() ?? hit.collider.GetComponentInParent<Enemy>();
+            Enemy enemy = hit.collider.GetComponentInParent<Enemy>();
             if (enemy == null || enemy.IsDead || enemy.CurrentHealth <= 0 || !enemy.gameObject.activeInHierarchy)
             {
                 continue;
@@ -259,7 +259,7 @@ public class CastleGateProjectile : MonoBehaviour
         for (int i = 0; i < overlapCount; i++)
         {
             Collider2D hit = explosionHitBuffer[i];
-            Enemy enemy = hit.GetComponent<Enemy>() ?? hit.GetComponentInParent<Enemy>();
+            Enemy enemy = hit.GetComponentInParent<Enemy>();
             if (damage > 0 && enemy != null
                 && !enemy.IsDead && enemy.CurrentHealth > 0 && hitEnemies.Add(enemy.GetInstanceID()))
             {
