@@ -278,7 +278,7 @@ public class GameManager : MonoBehaviour
 
     public void ApplySelectedGameSpeed()
     {
-        Time.timeScale = (float)gameSpeedMultiplier;
+        Time.timeScale = gameSpeedMultiplier;
     }
 
     public void ToggleAutoMode()
@@ -749,12 +749,12 @@ public class GameManager : MonoBehaviour
         int tierNum = lvlZeroBased / 10;
         int subLvlInTier = lvlZeroBased % 10;
 
-        float effectiveLvlForAmount = (float)lvlZeroBased;
+        float effectiveLvlForAmount = lvlZeroBased;
         if (exponentialAmountScaling)
         {
             int triangularSum = 10 * (tierNum * (tierNum + 1) / 2);
             int subLoopSum = (tierNum + 1) * subLvlInTier;
-            effectiveLvlForAmount = (float)(triangularSum + subLoopSum);
+            effectiveLvlForAmount = triangularSum + subLoopSum;
         }
 
         currentHpScalingPoints = scalingPoints;
