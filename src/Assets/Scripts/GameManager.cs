@@ -3201,7 +3201,7 @@ public class GameManager : MonoBehaviour
 
         if (!resourceStatusFontApplied)
         {
-            TMPro.TMP_FontAsset defaultFont = Resources.Load<TMPro.TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
+            TMP_FontAsset defaultFont = Resources.Load<TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
             Material outlineMaterial = Resources.Load<Material>("Fonts & Materials/LiberationSans SDF - Outline");
             if (defaultFont != null)
                 resourceStatusText.font = defaultFont;
