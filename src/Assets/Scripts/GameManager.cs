@@ -344,9 +344,9 @@ public class GameManager : MonoBehaviour
 
     private void SetButtonLabel(Button button, string label)
     {
-        TextMeshProUGUI label_tmp = button.GetComponentInChildren<TextMeshProUGUI>(true);
-        if (label_tmp != null)
-            label_tmp.text = label;
+        TextMeshProUGUI labelText = button.GetComponentInChildren<TextMeshProUGUI>(true);
+        if (labelText != null)
+            labelText.text = label;
     }
 
     private void SetupGameOverStatsScroll()
@@ -1235,7 +1235,7 @@ public class GameManager : MonoBehaviour
         if (afterFinalMutator)
             ClearLootGobbos();
 
-        int normalHp = slowEnemyBaseHp + (slowEnemyScalingHp * currentHpScalingPoints);
+        int lootGobboHp = slowEnemyBaseHp + (slowEnemyScalingHp * currentHpScalingPoints);
         Vector3 spawnPos = new Vector3(spawnX, UnityEngine.Random.Range(minY, maxY), 0f);
         GameObject lootGobboObj = Instantiate(lootGobboPrefab, spawnPos, Quaternion.identity);
 
@@ -1244,7 +1244,7 @@ public class GameManager : MonoBehaviour
         if (lootGobbo != null)
         {
 
-            lootGobbo.Setup(normalHp, 1, 4f, GobboType.Loot);
+            lootGobbo.Setup(lootGobboHp, 1, 4f, GobboType.Loot);
             lootGobboSpawnedThisBossLevel = true;
             lootGobboBossLevel = (IsInsaneMode && afterFinalMutator) ? 101 : waveLevel;
             if (IsInsaneMode && afterFinalMutator)
@@ -1592,23 +1592,23 @@ public class GameManager : MonoBehaviour
             }
 
             List<UpgradeOption> choices = new List<UpgradeOption>();
-            List<UpgradeOption> firstRogueliteDraftChoices = isFirstRogueliteDraft ? validOptions.FindAll(option => IsRogueliteGate(option.id)) : validOptions;
+            List<UpgradeOption> choicePool = isFirstRogueliteDraft ? validOptions.FindAll(option => IsRogueliteGate(option.id)) : validOptions;
             int selectedGateCount = 0;
 
-            while (choices.Count < 4 && firstRogueliteDraftChoices.Count > 0)
+            while (choices.Count < 4 && choicePool.Count > 0)
             {
-                int index = UnityEngine.Random.Range(0, firstRogueliteDraftChoices.Count);
-                UpgradeOption choice = firstRogueliteDraftChoices[index];
+                int index = UnityEngine.Random.Range(0, choicePool.Count);
+                UpgradeOption choice = choicePool[index];
 
                 bool isGate = IsRogueliteGate(choice.id);
                 if (!isFirstRogueliteDraft && isGate && selectedGateCount >= 2)
                 {
-                    firstRogueliteDraftChoices.RemoveAt(index);
+                    choicePool.RemoveAt(index);
                     continue;
                 }
 
                 choices.Add(choice);
-                firstRogueliteDraftChoices.RemoveAt(index);
+                choicePool.RemoveAt(index);
 
                 if (isGate)
                     selectedGateCount++;
@@ -1881,8 +1881,8 @@ public class GameManager : MonoBehaviour
                 continue;
             }
 
-            int currentLevel = GetCastleRelicLevel(opt.id);
-            opt.level = currentLevel + 1;
+            int relicLevel = GetCastleRelicLevel(opt.id);
+            opt.level = relicLevel + 1;
             allRelics.Add(opt);
         }
 
@@ -2182,8 +2182,8 @@ public class GameManager : MonoBehaviour
             CastleGateProjectile.ShowLaser(laserOrigin, target.transform.position);
             CastleGateProjectile.ApplyLaserHit(target, target.transform.position, shotDamage, castleLaserHitEnemies);
 
-            int chainRemaining = 0;
-            while (target != null && chainRemaining < chainCount)
+            int chainsDone = 0;
+            while (target != null && chainsDone < chainCount)
             {
                 Vector3 previousPosition = target.transform.position;
                 Enemy nextTarget = FindNearestCastleTarget(previousPosition, castleLaserHitEnemies);
@@ -2195,7 +2195,7 @@ public class GameManager : MonoBehaviour
                 CastleGateProjectile.ShowLaser(segmentOrigin, segmentTarget);
                 CastleGateProjectile.ApplyLaserHit(nextTarget, segmentTarget, shotDamage, castleLaserHitEnemies);
                 target = nextTarget;
-                chainRemaining++;
+                chainsDone++;
             }
         }
     }
@@ -2574,30 +2574,30 @@ public class GameManager : MonoBehaviour
 
     private void SpawnBarricade()
     {
-        GameObject barricadePrefab = GameObject.Find("CastleBarricade");
-        if (barricadePrefab == null)
+        GameObject barricadeObj = GameObject.Find("CastleBarricade");
+        if (barricadeObj == null)
         {
-            barricadePrefab = new GameObject("CastleBarricade");
-            barricadePrefab.transform.position = new Vector3(-15.8f, 0f, 0f);
+            barricadeObj = new GameObject("CastleBarricade");
+            barricadeObj.transform.position = new Vector3(-15.8f, 0f, 0f);
 
-            SpriteRenderer sr = barricadePrefab.AddComponent<SpriteRenderer>();
+            SpriteRenderer sr = barricadeObj.AddComponent<SpriteRenderer>();
             sr.sprite = CreateRuntimeSprite();
             sr.color = new Color(0.45f, 0.25f, 0.1f);
             sr.sortingOrder = 18;
 
-            BoxCollider2D collider = barricadePrefab.AddComponent<BoxCollider2D>();
+            BoxCollider2D collider = barricadeObj.AddComponent<BoxCollider2D>();
             collider.isTrigger = true;
 
-            Rigidbody2D rb = barricadePrefab.AddComponent<Rigidbody2D>();
+            Rigidbody2D rb = barricadeObj.AddComponent<Rigidbody2D>();
             rb.bodyType = RigidbodyType2D.Kinematic;
             rb.gravityScale = 0f;
 
-            castleBarricade = barricadePrefab.AddComponent<CastleBarricade>();
+            castleBarricade = barricadeObj.AddComponent<CastleBarricade>();
             castleBarricade.Setup(Mathf.Max(1, GetCastleRelicLevel(UpgradeId.Relic_Barricade)) * 2);
         }
         else
         {
-            castleBarricade = barricadePrefab.GetComponent<CastleBarricade>();
+            castleBarricade = barricadeObj.GetComponent<CastleBarricade>();
             if (castleBarricade != null)
             {
                 castleBarricade.Setup(Mathf.Max(1, GetCastleRelicLevel(UpgradeId.Relic_Barricade)) * 2);
@@ -2738,28 +2738,28 @@ public class GameManager : MonoBehaviour
 
     private PlayerController.ActiveSpellId GetSpellIdForChoice(string spec, UpgradeId id)
     {
-        string s = spec.ToLowerInvariant();
-        if (s.Contains("axe"))
+        string lowerSpec = spec.ToLowerInvariant();
+        if (lowerSpec.Contains("axe"))
         {
             return id == UpgradeId.Spell_Axe_Whirlwind ? PlayerController.ActiveSpellId.Whirlwind : PlayerController.ActiveSpellId.Frenzy;
         }
-        else if (s.Contains("shield"))
+        else if (lowerSpec.Contains("shield"))
         {
             return id == UpgradeId.Spell_Shield_Charge ? PlayerController.ActiveSpellId.Charge : PlayerController.ActiveSpellId.Stance;
         }
-        else if (s.Contains("bow"))
+        else if (lowerSpec.Contains("bow"))
         {
             return id == UpgradeId.Spell_Bow_Volley ? PlayerController.ActiveSpellId.Volley : PlayerController.ActiveSpellId.Strafe;
         }
-        else if (s.Contains("dagger"))
+        else if (lowerSpec.Contains("dagger"))
         {
             return id == UpgradeId.Spell_Dagger_Smokescreen ? PlayerController.ActiveSpellId.Smokescreen : PlayerController.ActiveSpellId.Vanish;
         }
-        else if (s.Contains("fire"))
+        else if (lowerSpec.Contains("fire"))
         {
             return id == UpgradeId.Spell_Fire_Meteor ? PlayerController.ActiveSpellId.Meteor : PlayerController.ActiveSpellId.Hydra;
         }
-        else if (s.Contains("shaman"))
+        else if (lowerSpec.Contains("shaman"))
         {
             return id == UpgradeId.Spell_Shaman_StormStrike ? PlayerController.ActiveSpellId.StormStrike : PlayerController.ActiveSpellId.Totem;
         }
