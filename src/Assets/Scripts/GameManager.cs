@@ -2177,9 +2177,8 @@ public class GameManager : MonoBehaviour
             if (target == null)
                 return;
 
-            Vector3 laserOrigin = attackOrigin;
             castleLaserHitEnemies.Clear();
-            CastleGateProjectile.ShowLaser(laserOrigin, target.transform.position);
+            CastleGateProjectile.ShowLaser(attackOrigin, target.transform.position);
             CastleGateProjectile.ApplyLaserHit(target, target.transform.position, shotDamage, castleLaserHitEnemies);
 
             int chainsDone = 0;
@@ -2328,9 +2327,8 @@ public class GameManager : MonoBehaviour
         if (castleShotQueue.Count == 0)
             return;
 
-        int extraStreamShots = 1 + GetCastleRelicLevel(UpgradeId.Relic_CastleAttackStream) +
-                               (player != null ? player.rogueliteCastleStream : 0);
-        int shotCount = extraStreamShots;
+        int shotCount = 1 + GetCastleRelicLevel(UpgradeId.Relic_CastleAttackStream) +
+                        (player != null ? player.rogueliteCastleStream : 0);
 
         CastleProjectileType attackType = castleShotQueue.Dequeue();
         bool isArsenalShot = castleShotIsArsenal.Count > 0 && castleShotIsArsenal.Dequeue();
