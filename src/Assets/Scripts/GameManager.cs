@@ -2507,7 +2507,7 @@ public class GameManager : MonoBehaviour
     private Enemy FindRandomCastleTarget(Vector3 attackOrigin)
     {
         var enemies = EnemyRegistry.ActiveEnemies;
-        float maxDistanceSqr = 33f * 33f;
+        float maxDistanceSqr = CastleTowerAttackRange * CastleTowerAttackRange;
 
         int seenCandidates = 0;
         float closestDistanceSqr = float.PositiveInfinity;
