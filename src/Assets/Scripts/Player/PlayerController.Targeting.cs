@@ -116,10 +116,10 @@ public partial class PlayerController : MonoBehaviour
         Enemy best = null;
         float bestScore = float.MaxValue; // Distance from us. Lower is better.
 
-        float wallX = this.transform.position.x;
+        float wallX = transform.position.x;
         float maxAllowedDetourX = wallX + 3.5f;
         
-        float primaryDist = Vector2.Distance(this.transform.position, primary.transform.position);
+        float primaryDist = Vector2.Distance(transform.position, primary.transform.position);
         float primaryX = primary.transform.position.x + (primaryDist * autoAiPlayerDistWeight); // Use distance-scaled primary position
 
         for (int i = 0; i < candidateCount; i++)
@@ -129,7 +129,7 @@ public partial class PlayerController : MonoBehaviour
             // 2) extra cap: can't extend past our position + 3.5
             if (e.transform.position.x > maxAllowedDetourX) continue;
 
-            float distToD = Vector2.Distance(this.transform.position, e.transform.position);
+            float distToD = Vector2.Distance(transform.position, e.transform.position);
             
             if (distToD >= 12f) continue;
             
@@ -245,17 +245,17 @@ public partial class PlayerController : MonoBehaviour
     // Internals
     private int spellItemStatus = -1;
     private string payoffNotificationText = "";
-    private System.Collections.Generic.List<PetGobbo> activePetGobbos = new System.Collections.Generic.List<PetGobbo>();
+    private List<PetGobbo> activePetGobbos = new List<PetGobbo>();
     private Vector2 facingDirection = Vector2.right;
     private Vector3 autoMoveVelocity = Vector3.zero;
     private float lastAttackTime = -999f;
     private bool isAutoMode = true;
     private SpriteRenderer[] resourceBarBorderLines = new SpriteRenderer[4];
-    private System.Collections.Generic.List<SpriteRenderer> resourceBarSegments = new System.Collections.Generic.List<SpriteRenderer>();
+    private List<SpriteRenderer> resourceBarSegments = new List<SpriteRenderer>();
     private int lastDisplayedResource = -1;
     private int lastDisplayedMaxResource = -1;
     private string lastDisplayedResourceName = "";
-    private System.Collections.Generic.List<UpgradeOption> appliedUpgradesList = new System.Collections.Generic.List<UpgradeOption>();
+    private List<UpgradeOption> appliedUpgradesList = new List<UpgradeOption>();
 
     [Header("Auto AI")]
     [SerializeField] private int maxDetoursAllowed = 2;
