@@ -91,12 +91,12 @@ public partial class PlayerController : MonoBehaviour
             if (e == null || !e.gameObject.activeInHierarchy || e.IsDead || e.CurrentHealth <= 0) continue;
             if (e == primary || e.GobboType == GobboType.Slow || e.GobboType == GobboType.Boss) continue; // skip slow ones and bosses
 
-            float dist = e.transform.position.x;
+            float enemyX = e.transform.position.x;
 
-            if (dist > enemyTargetEdgeDistance) continue;
+            if (enemyX > enemyTargetEdgeDistance) continue;
 
             int insertAt = 0;
-            while (insertAt < candidateCount && autoDetourCandidates[insertAt].transform.position.x <= dist)
+            while (insertAt < candidateCount && autoDetourCandidates[insertAt].transform.position.x <= enemyX)
             {
                 insertAt++;
             }
@@ -116,8 +116,8 @@ public partial class PlayerController : MonoBehaviour
         Enemy best = null;
         float bestScore = float.MaxValue; // Distance from us. Lower is better.
 
-        float wallX = transform.position.x;
-        float maxAllowedDetourX = wallX + 3.5f;
+        float playerX = transform.position.x;
+        float maxAllowedDetourX = playerX + 3.5f;
         
         float primaryDist = Vector2.Distance(transform.position, primary.transform.position);
         float primaryX = primary.transform.position.x + (primaryDist * autoAiPlayerDistWeight); // Use distance-scaled primary position
@@ -129,17 +129,17 @@ public partial class PlayerController : MonoBehaviour
             // 2) extra cap: can't extend past our position + 3.5
             if (e.transform.position.x > maxAllowedDetourX) continue;
 
-            float distToD = Vector2.Distance(transform.position, e.transform.position);
+            float distToCandidate = Vector2.Distance(transform.position, e.transform.position);
             
-            if (distToD >= 12f) continue;
+            if (distToCandidate >= 12f) continue;
             
-            float peelX = e.transform.position.x + (distToD / 2f);
+            float peelX = e.transform.position.x + (distToCandidate / 2f);
             
             if (peelX >= primaryX) continue;
 
-            if (distToD < bestScore)
+            if (distToCandidate < bestScore)
             {
-                bestScore = distToD;
+                bestScore = distToCandidate;
                 best = e;
             }
         }
