@@ -112,7 +112,7 @@ public partial class PlayerController : MonoBehaviour
         PerformAttack(aimDirectionOverride: null);
     }
 
-    void PerformAttack(Vector2? aimDirectionOverride, float projectileLifetime = 4f, bool allowShamanDischarge = true)
+    void PerformAttack(Vector2? aimDirectionOverride, float projectileLifetime = DefaultProjectileLifetime, bool allowShamanDischarge = true)
     {
         if (GetHeldItemLevel(UpgradeId.Item_Immolate) >= 2 && hasImmolate)
             TriggerImmolate();
