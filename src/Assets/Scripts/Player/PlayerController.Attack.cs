@@ -297,15 +297,15 @@ public partial class PlayerController : MonoBehaviour
         if (isFocus)
         {
             int focusDmg = 2 + 2 * LegendaryResourceDamageBonus;
-            bool focusCriple = hasBowFocusRetain;
-            StartCoroutine(FireDelayedFocusArrow(distanceAttackDir, focusDmg, focusCriple));
+            bool focusCripple = hasBowFocusRetain;
+            StartCoroutine(FireDelayedFocusArrow(distanceAttackDir, focusDmg, focusCripple));
 
             // Full Draw — Legendary Bow: one arrow each at -30° and +30°
             if (HasItem(UpgradeId.Item_Legendary_Bow))
             {
-                int geomBonus = Mathf.Max(1, focusDmg / 2);
-                PerformCustomRangedAttack(RotateDirection(distanceAttackDir, 30f), geomBonus, true, focusCriple, false, true, false, false, true, false, false, false, false, false, false, false, false, false, false, false, false, DamageSource.Resource);
-                PerformCustomRangedAttack(RotateDirection(distanceAttackDir, -30f), geomBonus, true, focusCriple, false, true, false, false, true, false, false, false, false, false, false, false, false, false, false, false, false, DamageSource.Resource);
+                int sideArrowDamage = Mathf.Max(1, focusDmg / 2);
+                PerformCustomRangedAttack(RotateDirection(distanceAttackDir, 30f), sideArrowDamage, true, focusCripple, false, true, false, false, true, false, false, false, false, false, false, false, false, false, false, false, false, DamageSource.Resource);
+                PerformCustomRangedAttack(RotateDirection(distanceAttackDir, -30f), sideArrowDamage, true, focusCripple, false, true, false, false, true, false, false, false, false, false, false, false, false, false, false, false, false, DamageSource.Resource);
             }
         }
 
@@ -557,24 +557,24 @@ public partial class PlayerController : MonoBehaviour
         currentResource = 0;
         UpdatePlayerResourceDisplay();
 
-        var damageMap = new Dictionary<Enemy, int>();
+        var shockStacksByEnemy = new Dictionary<Enemy, int>();
 
         if (onlyTarget != null)
         {
             if (onlyTarget.StatusEffects != null && onlyTarget.StatusEffects.ShockStacks > 0)
-                damageMap[onlyTarget] = onlyTarget.StatusEffects.ShockStacks;
+                shockStacksByEnemy[onlyTarget] = onlyTarget.StatusEffects.ShockStacks;
         }
         else
         {
             foreach (var e in EnemyRegistry.ActiveEnemies)
             {
                 if (e != null && !e.IsDead && e.StatusEffects != null && e.StatusEffects.ShockStacks > 0)
-                    damageMap[e] = e.StatusEffects.ShockStacks;
+                    shockStacksByEnemy[e] = e.StatusEffects.ShockStacks;
             }
         }
 
         int flatDamage = 1 + LegendaryResourceDamageBonus;
-        foreach (var kvp in damageMap)
+        foreach (var kvp in shockStacksByEnemy)
         {
             Enemy target = kvp.Key;
             if (target == null || target.StatusEffects == null) continue;
@@ -586,7 +586,7 @@ public partial class PlayerController : MonoBehaviour
             ShowAreaDamageIndicator(impactPos, 0.8f, CharacterSelectionData.ShamanThemeColor);
         }
         // Chain lightning from each shocked enemy.
-        foreach (var kvp in damageMap)
+        foreach (var kvp in shockStacksByEnemy)
         {
             Enemy target = kvp.Key;
             if (target != null && target.gameObject.activeInHierarchy)
@@ -610,8 +610,8 @@ public partial class PlayerController : MonoBehaviour
         Enemy secondTarget = FindNearestOtherEnemy(firstTarget);
         if (secondTarget == null) return;
         int chains = 1;
-        bool exTwo = true;
-        FireChainProjectile(firstTarget, secondTarget, chains, -1, false, exTwo);
+        bool isChainItem = true;
+        FireChainProjectile(firstTarget, secondTarget, chains, -1, false, isChainItem);
     }
 
     void FireHeldItemSplash(Vector3 position, int damage, Enemy exclude)
