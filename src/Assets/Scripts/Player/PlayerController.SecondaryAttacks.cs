@@ -87,8 +87,8 @@ public partial class PlayerController : MonoBehaviour
                 Enemy target = FindRandomEnemy();
                 if (target != null)
                 {
-                    Vector2 origin = (Vector2)(target.transform.position - transform.position).normalized;
-                    CastSpellCopy(activeSpell, origin, target.transform.position);
+                    Vector2 aimDir = (Vector2)(target.transform.position - transform.position).normalized;
+                    CastSpellCopy(activeSpell, aimDir, target.transform.position);
                 }
             }
         }
@@ -111,8 +111,8 @@ public partial class PlayerController : MonoBehaviour
                     Enemy target = FindRandomEnemy();
                     if (target != null)
                     {
-                        Vector2 origin = (Vector2)(target.transform.position - transform.position).normalized;
-                        CastSpellCopy(copiedSpell, origin, target.transform.position);
+                        Vector2 aimDir = (Vector2)(target.transform.position - transform.position).normalized;
+                        CastSpellCopy(copiedSpell, aimDir, target.transform.position);
                     }
                 }
             }
