@@ -466,7 +466,7 @@ public partial class PlayerController : MonoBehaviour {
             remainingTime -= dt;
             tickElapsed += dt;
 
-            if (durFillTrans != null && duration > 0f) { // ✅ Prevent NaN
+            if (durFillTrans != null && duration > 0f) { // Prevent NaN
                 float progress = Mathf.Clamp01(remainingTime / duration);
                 Vector3 scale = durFillTrans.localScale;
                 scale.x = barWidth * progress;
