@@ -51,10 +51,10 @@ public partial class PlayerController : MonoBehaviour {
                 bool anyPoisonHit = false;
                 HashSet<int> processedEnemies = new HashSet<int>();
                 foreach (var col in nearEnemies) {
-                    Enemy ne = col.GetComponentInParent<Enemy>();
-                    if (ne != null && !ne.IsDead && processedEnemies.Add(ne.GetInstanceID())) {
-                        ne.TakeDamage(vanishDamage, null, DamageSource.Spell);
-                        DealVanishPoisonDamage(ne);
+                    Enemy nearbyEnemy = col.GetComponentInParent<Enemy>();
+                    if (nearbyEnemy != null && !nearbyEnemy.IsDead && processedEnemies.Add(nearbyEnemy.GetInstanceID())) {
+                        nearbyEnemy.TakeDamage(vanishDamage, null, DamageSource.Spell);
+                        DealVanishPoisonDamage(nearbyEnemy);
                         anyPoisonHit = true;
                     }
                 }
@@ -100,7 +100,7 @@ public partial class PlayerController : MonoBehaviour {
         Vector3 targetPos = GetClampedSpellPosition(GetMouseWorldPosition());
         float radius = 3f + spellAoeBonus;
 
-        Sprite squareSprite = meteor;
+        Sprite meteorSprite = meteor;
         GameObject indicator = new GameObject("MeteorIndicator");
         indicator.transform.position = targetPos;
         SpriteRenderer indSr = indicator.AddComponent<SpriteRenderer>();
@@ -119,7 +119,7 @@ public partial class PlayerController : MonoBehaviour {
         meteorObj.transform.localScale = new Vector3(1.6f, 1.6f, 1f); 
         
         SpriteRenderer meteorSr = meteorObj.AddComponent<SpriteRenderer>();
-        meteorSr.sprite = squareSprite;
+        meteorSr.sprite = meteorSprite;
         meteorSr.color = new Color(1f, 0.45f, 0.05f, 1f);
         meteorSr.sortingOrder = 18;
         
@@ -127,7 +127,7 @@ public partial class PlayerController : MonoBehaviour {
         meteorCore.transform.SetParent(meteorObj.transform, false);
         meteorCore.transform.localScale = new Vector3(0.55f, 0.55f, 1f);
         SpriteRenderer coreSr = meteorCore.AddComponent<SpriteRenderer>();
-        coreSr.sprite = squareSprite;
+        coreSr.sprite = meteorSprite;
         coreSr.color = new Color(1f, 0.95f, 0.3f, 1f);
         coreSr.sortingOrder = 19;
 
@@ -166,7 +166,7 @@ public partial class PlayerController : MonoBehaviour {
         blast.transform.position = targetPos;
         blast.transform.localScale = new Vector3(1f, 1f, 1f);
         SpriteRenderer blastSr = blast.AddComponent<SpriteRenderer>();
-        blastSr.sprite = squareSprite;
+        blastSr.sprite = meteorSprite;
         blastSr.color = new Color(1f, 0.65f, 0.15f, 0.9f);
         blastSr.sortingOrder = 16;
         blast.SetActive(VisualSettings.ShowAoeIndicators); 
@@ -316,8 +316,8 @@ public partial class PlayerController : MonoBehaviour {
         };
         
         SpriteRenderer sr = ast.AddComponent<SpriteRenderer>();
-        Sprite accentTile = meteor;
-        sr.sprite = accentTile;
+        Sprite meteorSprite = meteor;
+        sr.sprite = meteorSprite;
         sr.color = new Color(0.9f, 0.3f, 0.1f, 0.9f);
         sr.sortingOrder = 5;
 
@@ -334,11 +334,11 @@ public partial class PlayerController : MonoBehaviour {
         GameObject go = new GameObject("HydraMinion");
         HydraCompanion hydra = go.AddComponent<HydraCompanion>();
         
-        HydraCompanion.MinionType t = hasFireChimera && !ignoreSpellUpgrades ? HydraCompanion.MinionType.Chimera : (hasFireLavaSpawn && !ignoreSpellUpgrades ? HydraCompanion.MinionType.LavaSpawn : HydraCompanion.MinionType.Standard);
+        HydraCompanion.MinionType minionType = hasFireChimera && !ignoreSpellUpgrades ? HydraCompanion.MinionType.Chimera : (hasFireLavaSpawn && !ignoreSpellUpgrades ? HydraCompanion.MinionType.LavaSpawn : HydraCompanion.MinionType.Standard);
         
-        Sprite accentCircle = meteor;
+        Sprite minionSprite = meteor;
         projectileCirclePrefab.transform.localScale = new Vector3(0.3f, 0.3f, 1f); 
-        hydra.Setup(clampedPos, t, 5f + spellDurationBonus, projectileCirclePrefab, accentCircle, SpellDamageBonus, spellAoeBonus, false, false);
+        hydra.Setup(clampedPos, minionType, 5f + spellDurationBonus, projectileCirclePrefab, minionSprite, SpellDamageBonus, spellAoeBonus, false, false);
     }
 
     public void ApplyFireCrippleBurnNearby(Enemy source) {
@@ -403,7 +403,7 @@ public partial class PlayerController : MonoBehaviour {
         GameObject hailAreaObj = new GameObject("HailAreaVisual");
         hailAreaObj.transform.position = pos;
 
-        Sprite squareSprite = hail;
+        Sprite hailSprite = hail;
 
         GameObject zone = new GameObject("HailZone");
         zone.transform.SetParent(hailAreaObj.transform, false);
@@ -419,7 +419,7 @@ public partial class PlayerController : MonoBehaviour {
         innerZone.transform.localPosition = Vector3.zero;
         innerZone.transform.localScale = new Vector3(radius * 1.4f, radius * 1.4f, 1f);
         SpriteRenderer innerSr = innerZone.AddComponent<SpriteRenderer>();
-        innerSr.sprite = squareSprite;
+        innerSr.sprite = hailSprite;
         innerSr.color = new Color(0.6f, 0.88f, 1f, 0.15f);
         innerSr.sortingOrder = 4;
 
@@ -480,9 +480,9 @@ public partial class PlayerController : MonoBehaviour {
                 zoneSr.color = new Color(0.2f, 0.65f, 1f, alpha);
             }
 
-            int fimbulwinterDamage = (SpellDamageBonus > 0) ? (2 * SpellDamageBonus) : 1;
+            int blizzardDamage = (SpellDamageBonus > 0) ? (2 * SpellDamageBonus) : 1;
             int baseTickDamage = (SpellDamageBonus > 0) ? SpellDamageBonus : 0;
-            int tickDamage = (hasFrostBlizzard && !ignoreSpellUpgrades) ? fimbulwinterDamage : baseTickDamage; 
+            int tickDamage = (hasFrostBlizzard && !ignoreSpellUpgrades) ? blizzardDamage : baseTickDamage; 
 
             if (tickElapsed >= nextTickTime) {
                 tickElapsed -= nextTickTime;
