@@ -9,7 +9,7 @@ public partial class PlayerController : MonoBehaviour
 {
     private IEnumerator ExecuteWhirlwind(bool ignoreSpellUpgrades)
     {
-        Vector3 centerPos = base.transform.position;
+        Vector3 centerPos = transform.position;
         float radius = 2.53f + spellAoeBonus;
         float duration = 5f + spellDurationBonus;
         int tickDmg = ((hasAxeTornado && !ignoreSpellUpgrades) ? 2 : 1) + ((hasAxeTornado && !ignoreSpellUpgrades) ? 2 : 1) * SpellDamageBonus;
@@ -66,7 +66,7 @@ public partial class PlayerController : MonoBehaviour
             float dt = Time.deltaTime;
             remaining -= dt;
             tickElapsed += dt;
-            centerPos = base.transform.position;
+            centerPos = transform.position;
             whirlwindObj.transform.position = centerPos;
             foreach (Transform blade in bladeList)
             {
@@ -118,7 +118,7 @@ public partial class PlayerController : MonoBehaviour
         RecalculateAttackSpeed();
         Sprite bladeSprite = whirlwind;
         GameObject frenzyObj = new GameObject("FrenzyVisual");
-        frenzyObj.transform.SetParent(base.transform, worldPositionStays: false);
+        frenzyObj.transform.SetParent(transform, worldPositionStays: false);
         frenzyObj.transform.localPosition = new Vector3(0.02f, -0.02f, Vector3.zero.z);
         frenzyObj.transform.localScale = new Vector3(0.6f, 0.6f, 1f);
         GameObject auraObj = new GameObject("Aura");
@@ -180,7 +180,7 @@ public partial class PlayerController : MonoBehaviour
     {
         Vector3 targetMouse = GetMouseWorldPosition();
         Vector3 targetPos = GetClampedPlayerPosition(targetMouse);
-        Vector3 startPos = base.transform.position;
+        Vector3 startPos = transform.position;
         float distance = Vector3.Distance(startPos, targetPos);
         float dashDuration = Mathf.Clamp(distance / 35f, 0.15f, 0.32f);
         float elapsed = 0f;
@@ -191,8 +191,8 @@ public partial class PlayerController : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             float t = Mathf.Clamp01(elapsed / dashDuration);
-            base.transform.position = Vector3.Lerp(startPos, targetPos, t);
-            Collider2D[] hits = Physics2D.OverlapCircleAll(base.transform.position, 1.8f);
+            transform.position = Vector3.Lerp(startPos, targetPos, t);
+            Collider2D[] hits = Physics2D.OverlapCircleAll(transform.position, 1.8f);
             foreach (Collider2D col in hits)
             {
                 Enemy enemy = col.GetComponent<Enemy>();
@@ -227,17 +227,17 @@ public partial class PlayerController : MonoBehaviour
             Object.Destroy(trailObj, 0.15f);
             yield return null;
         }
-        base.transform.position = targetPos;
+        transform.position = targetPos;
         autoMoveVelocity = Vector3.zero;
         GameObject blastObj = new GameObject("ChargeWave");
-        blastObj.transform.position = base.transform.position;
+        blastObj.transform.position = transform.position;
         blastObj.transform.localScale = Vector3.one * 1.5f;
         SpriteRenderer blastSr = blastObj.AddComponent<SpriteRenderer>();
         blastSr.sprite = squareSprite;
         blastSr.color = new Color(1f, 1f, 1f, 0.7f);
         blastSr.sortingOrder = 10;
         StartCoroutine(AnimateBlast(blastObj, 5.6f, 0.25f));
-        Collider2D[] blastHits = Physics2D.OverlapCircleAll(base.transform.position, 2.8f);
+        Collider2D[] blastHits = Physics2D.OverlapCircleAll(transform.position, 2.8f);
         bool hitAny = false;
         foreach (Collider2D col2 in blastHits)
         {
@@ -261,7 +261,7 @@ public partial class PlayerController : MonoBehaviour
         }
         if (hitAny)
         {
-            ShowAreaDamageIndicator(base.transform.position, 2.8f, Color.white);
+            ShowAreaDamageIndicator(transform.position, 2.8f, Color.white);
         }
         if (hasShieldWall && !ignoreSpellUpgrades)
         {
@@ -292,7 +292,7 @@ public partial class PlayerController : MonoBehaviour
         UpdatePlayerResourceDisplay();
         Sprite squareSprite = Resources.Load<Sprite>("Square") ?? (spriteRenderer != null ? spriteRenderer.sprite : null);
         GameObject blastObj = new GameObject("StanceFlash");
-        blastObj.transform.position = base.transform.position;
+        blastObj.transform.position = transform.position;
         SpriteRenderer blastSr = blastObj.AddComponent<SpriteRenderer>();
         blastSr.sprite = squareSprite;
         blastSr.color = (isDefensiveStance ? new Color(0.4f, 0.8f, 1f, 0.7f) : new Color(1f, 0.4f, 0.2f, 0.7f));
@@ -552,7 +552,7 @@ public partial class PlayerController : MonoBehaviour
             rb.position = clampedPos;
             rb.linearVelocity = Vector2.zero;
         }
-        base.transform.position = clampedPos;
+        transform.position = clampedPos;
         Physics2D.SyncTransforms();
         autoMoveVelocity = Vector3.zero;
         return clampedPos;
