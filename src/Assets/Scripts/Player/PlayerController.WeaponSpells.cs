@@ -94,8 +94,7 @@ public partial class PlayerController : MonoBehaviour
                     Enemy enemy = col.GetComponent<Enemy>();
                     if (enemy != null)
                     {
-                        int dmg = tickDmg;
-                        enemy.TakeDamage(dmg, null, DamageSource.Spell);
+                        enemy.TakeDamage(tickDmg, null, DamageSource.Spell);
                         if (hasAxeTwister && !ignoreSpellUpgrades && enemy.StatusEffects != null)
                         {
                             enemy.StatusEffects.ApplyCripple(2f, DamageSource.Spell);
@@ -396,8 +395,7 @@ public partial class PlayerController : MonoBehaviour
                     Enemy enemy = col.GetComponent<Enemy>();
                     if (enemy != null)
                     {
-                        int dmg = tickDmg;
-                        enemy.TakeDamage(dmg, null, DamageSource.Spell);
+                        enemy.TakeDamage(tickDmg, null, DamageSource.Spell);
                         if (hasBowSnareShot && !ignoreSpellUpgrades && enemy.StatusEffects != null)
                         {
                             enemy.StatusEffects.ApplyCripple(2f, DamageSource.Spell);
@@ -528,10 +526,9 @@ public partial class PlayerController : MonoBehaviour
                         {
                             enemy.StatusEffects.ApplyPoison(1, true, DamageSource.Spell);
                         }
-                        int dmg = gasDmg;
-                        if (dmg > 0)
+                        if (gasDmg > 0)
                         {
-                            enemy.TakeDamage(dmg, null, DamageSource.Spell);
+                            enemy.TakeDamage(gasDmg, null, DamageSource.Spell);
                         }
                     }
                 }
