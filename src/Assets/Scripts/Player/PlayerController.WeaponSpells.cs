@@ -311,7 +311,7 @@ public partial class PlayerController : MonoBehaviour
         float duration = 5f + spellDurationBonus;
         int tickDmg = ((hasBowHeavyShot && !ignoreSpellUpgrades) ? 2 : 1) + ((hasBowHeavyShot && !ignoreSpellUpgrades) ? 2 : 1) * SpellDamageBonus;
         float radius = 2.67f + spellAoeBonus;
-        Sprite squareSprite = volley;
+        Sprite volleySprite = volley;
 
         GameObject volleyObj = new GameObject("VolleyVisual");
         volleyObj.transform.position = centerPos;
@@ -320,7 +320,7 @@ public partial class PlayerController : MonoBehaviour
         zoneObj.transform.SetParent(volleyObj.transform, worldPositionStays: false);
         zoneObj.transform.localScale = new Vector3(radius * 2f, radius * 2f, 1f);
         SpriteRenderer zoneSr = zoneObj.AddComponent<SpriteRenderer>();
-        zoneSr.sprite = squareSprite;
+        zoneSr.sprite = volleySprite;
         zoneSr.color = new Color(0.2f, 0.85f, 0.35f, 0.22f);
         zoneSr.sortingOrder = 3;
 
@@ -370,7 +370,7 @@ public partial class PlayerController : MonoBehaviour
                 arrowObj.transform.localScale = new Vector3(0.12f, 0.8f, 1f);
                 arrowObj.transform.localRotation = Quaternion.Euler(0f, 0f, 15.0f);
                 SpriteRenderer arrowSr = arrowObj.AddComponent<SpriteRenderer>();
-                arrowSr.sprite = squareSprite;
+                arrowSr.sprite = volleySprite;
                 arrowSr.color = new Color(0.85f, 1f, 0.5f, 0.75f);
                 arrowSr.sortingOrder = 6;
                 StartCoroutine(AnimateBlast(arrowObj, 0.8f, 0.15f));
