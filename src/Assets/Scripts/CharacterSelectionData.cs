@@ -1,6 +1,6 @@
 using UnityEngine;
 
-// Durable-ish comment: CharacterSelectionData stores menu/run setup, including Mystic->Shaman spec routing.
+// CharacterSelectionData stores menu/run setup, including Mystic->Shaman spec routing.
 [CreateAssetMenu(fileName = "CharacterSelectionData", menuName = "Project/Character Selection Data")]
 public class CharacterSelectionData : ScriptableObject
 {
