@@ -4,7 +4,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
 
-// Durable-ish comment: CharacterSelect.cs owns menu spec selection, the visible Shaman card, mode/spec visuals, and ready handoff to the Field.
+// CharacterSelect.cs owns menu spec selection, the visible Shaman card, mode/spec visuals, and ready handoff to the Field.
 public class CharacterSelect : MonoBehaviour
 {
     [Header("Data Storage")]
