@@ -61,12 +61,12 @@ public class CharacterSelect : MonoBehaviour
 
         if (normalModeButton)
         {
-            TMPro.TMP_Text label = normalModeButton.GetComponentInChildren<TMPro.TMP_Text>(true);
+            TMP_Text label = normalModeButton.GetComponentInChildren<TMP_Text>(true);
             if (label) label.text = "Normal";
         }
         if (insaneModeButton)
         {
-            TMPro.TMP_Text label = insaneModeButton.GetComponentInChildren<TMPro.TMP_Text>(true);
+            TMP_Text label = insaneModeButton.GetComponentInChildren<TMP_Text>(true);
             if (label) label.text = "Insane";
         }
         if (modeSectionLabelText)
