@@ -784,8 +784,8 @@ public class PauseMenu : MonoBehaviour
     {
         if (selectionData != null && selectionData.HasSelection && classSpecText != null)
         {
-            string translatedClassName = CharacterSelectionData.GetSpecDisplayName(selectionData.SelectedSpec);
-            classSpecText.text = translatedClassName.ToUpper();
+            string specDisplayName = CharacterSelectionData.GetSpecDisplayName(selectionData.SelectedSpec);
+            classSpecText.text = specDisplayName.ToUpper();
             classSpecText.color = selectionData.SelectedColor;
         }
 
