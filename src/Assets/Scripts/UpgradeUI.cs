@@ -220,9 +220,7 @@ public class UpgradeUI : MonoBehaviour
             return;
         }
 
-        string skipTitle = "Skip";
-
-        ShowChoicesInternal(completedLevel, options, callback, null, false, 1, allowSkip, skipTitle);
+        ShowChoicesInternal(completedLevel, options, callback, null, false, 1, allowSkip, "Skip");
     }
 
     public void ShowSystemChoices(int completedLevel, List<UpgradeOption> options, System.Action<UpgradeOption> callback, int skipsLeft)
