@@ -146,20 +146,19 @@ public class WikiManager : MonoBehaviour
         if (mainWikiPanel == null) return;
 
         Transform navRow = FindChildByName(mainWikiPanel.transform, "NavRow");
-        Transform targetRow = navRow;
-        if (navRow == null || targetRow == null) return;
+        if (navRow == null) return;
 
         Transform existing = FindChildByName(navRow, "RelicsButton");
         if (existing != null)
         {
-            existing.SetParent(targetRow, false);
+            existing.SetParent(navRow, false);
             return;
         }
 
-        if (FindChildByName(targetRow, "RelicsButton") != null) return;
+        if (FindChildByName(navRow, "RelicsButton") != null) return;
 
         GameObject button = new GameObject("RelicsButton", typeof(RectTransform), typeof(Image), typeof(Button));
-        button.transform.SetParent(targetRow, false);
+        button.transform.SetParent(navRow, false);
 
         RectTransform buttonRt = button.GetComponent<RectTransform>();
         buttonRt.sizeDelta = new Vector2(180f, 88f);
@@ -230,20 +229,19 @@ public class WikiManager : MonoBehaviour
         if (mainWikiPanel == null) return;
 
         Transform navRow = FindChildByName(mainWikiPanel.transform, "NavRow");
-        Transform targetRow = navRow;
-        if (navRow == null || targetRow == null) return;
+        if (navRow == null) return;
 
         Transform existing = FindChildByName(navRow, "EtcButton");
         if (existing != null)
         {
-            existing.SetParent(targetRow, false);
+            existing.SetParent(navRow, false);
             return;
         }
 
-        if (FindChildByName(targetRow, "EtcButton") != null) return;
+        if (FindChildByName(navRow, "EtcButton") != null) return;
 
         GameObject button = new GameObject("EtcButton", typeof(RectTransform), typeof(Image), typeof(Button));
-        button.transform.SetParent(targetRow, false);
+        button.transform.SetParent(navRow, false);
 
         RectTransform buttonRt = button.GetComponent<RectTransform>();
         buttonRt.sizeDelta = new Vector2(180f, 88f);
@@ -389,20 +387,19 @@ public class WikiManager : MonoBehaviour
         if (mainWikiPanel == null) return;
 
         Transform navRow = FindChildByName(mainWikiPanel.transform, "NavRow");
-        Transform targetRow = navRow;
-        if (navRow == null || targetRow == null) return;
+        if (navRow == null) return;
 
         Transform existing = FindChildByName(navRow, "ItemsButton");
         if (existing != null)
         {
-            existing.SetParent(targetRow, false);
+            existing.SetParent(navRow, false);
             return;
         }
 
-        if (FindChildByName(targetRow, "ItemsButton") != null) return;
+        if (FindChildByName(navRow, "ItemsButton") != null) return;
 
         GameObject button = new GameObject("ItemsButton", typeof(RectTransform), typeof(Image), typeof(Button));
-        button.transform.SetParent(targetRow, false);
+        button.transform.SetParent(navRow, false);
 
         RectTransform buttonRt = button.GetComponent<RectTransform>();
         buttonRt.sizeDelta = new Vector2(180f, 88f);
