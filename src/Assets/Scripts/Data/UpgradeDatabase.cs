@@ -103,18 +103,18 @@ public static class UpgradeDatabase
         else if (s.Contains("shaman")) { secItem = "Spark"; resource = "Lightning"; resourceDesc = "Overload gained"; }
         else { secItem = "Icicle"; resource = "Freeze"; resourceDesc = "Cold applied"; }
 
-        string sName, sThiefName;
-        GetSpellNames(spec, chosenSpellId, out sName, out sThiefName);
+        string spellName, spellThiefName;
+        GetSpellNames(spec, chosenSpellId, out spellName, out spellThiefName);
 
         List<UpgradeOption> rl = new List<UpgradeOption>();
         rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_AttackDamage, "Attack Damage", "Increases attack damage."));
         rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Cleave, "Attack Cleave", "Increases attack aoe damage."));
         rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_AttackSpeed, "Attack Speed", "Increases attack speed."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDamage, sName + " Power", "Increases " + sName + " power."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellCooldown, sName + " Cooldown", "Reduces " + sName + "'s cooldown."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDuration, sName + " Duration", "Increases " + sName + " duration."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellAoe, sName + " AoE", "Increases " + sName + " aoe."));
+        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDamage, spellName + " Power", "Increases " + spellName + " power."));
+        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellCooldown, spellName + " Cooldown", "Reduces " + spellName + "'s cooldown."));
+        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDuration, spellName + " Duration", "Increases " + spellName + " duration."));
+        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellAoe, spellName + " AoE", "Increases " + spellName + " aoe."));
 
         rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceDamage, resource + " Damage", "Increases " + resource + " damage."));
         rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceOnAttack, resourceDesc??"", "Attacks grant more " + resourceDesc + "."));
@@ -196,8 +196,8 @@ public static class UpgradeDatabase
         else if (s.Contains("shaman")) { secItem = "Spark"; secCall = "a Spark"; atkRes = "Lightning"; }
         else { secItem = "Icicle"; secCall = "an Icicle"; atkRes = "Freeze"; }
 
-        string sName, sThiefName;
-        GetSpellNames(spec, spellId, out sName, out sThiefName);
+        string spellName, spellThiefName;
+        GetSpellNames(spec, spellId, out spellName, out spellThiefName);
 
         List<UpgradeOption> items = new List<UpgradeOption>();
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Chain, "Chain", "Every 3rd attack chains. Lv.2: every 2nd attack."));
@@ -215,12 +215,12 @@ public static class UpgradeDatabase
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_CastleBomb, "Castle Bomb", "Castle Bomb attacks gain multishot. Lv.2: More multishot."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Immolate, "Immolate", "Immolate applies cripple. Lv.2: Your attacks also trigger Immolate."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Barricade, "Barricade", "Barricade attackers are crippled. Lv.2: Barricades deal AoE damage when destroyed."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Power, "Power", "Increased Attack damage, " + sName + " power, " + atkRes + " damage. Lv.2: Double power."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_AttackAmp, "Attack Amp", "50% " + sName + " Power counts as Attack Damage. Lv.2: 50% " + atkRes + " Damage counts as Attack Damage."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_SpellAmp, sName + " Amp", "50% " + atkRes + " Damage counts as " + sName + " Power. Lv.2: 50% Attack Damage counts as " + sName + " Power."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_ResourceAmp, atkRes + " Amp", "50% Attack Damage counts as " + atkRes + " Damage. Lv.2: 50% " + sName + " Power counts as " + atkRes + " Damage."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Twinspell, "Twinspell", "Occasionally cast " + sName + ". Lv.2: Twice as often."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Spellthief, "Spellthief", "Occasionally cast " + sThiefName + ". Lv.2: Twice as often."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Power, "Power", "Increased Attack damage, " + spellName + " power, " + atkRes + " damage. Lv.2: Double power."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_AttackAmp, "Attack Amp", "50% " + spellName + " Power counts as Attack Damage. Lv.2: 50% " + atkRes + " Damage counts as Attack Damage."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_SpellAmp, spellName + " Amp", "50% " + atkRes + " Damage counts as " + spellName + " Power. Lv.2: 50% Attack Damage counts as " + spellName + " Power."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_ResourceAmp, atkRes + " Amp", "50% Attack Damage counts as " + atkRes + " Damage. Lv.2: 50% " + spellName + " Power counts as " + atkRes + " Damage."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Twinspell, "Twinspell", "Occasionally cast " + spellName + ". Lv.2: Twice as often."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Spellthief, "Spellthief", "Occasionally cast " + spellThiefName + ". Lv.2: Twice as often."));
 
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Axe, "LEGENDARY", "Rage Attacks chains. Lv.2: " + atkRes + " damage is doubled."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Shield, "LEGENDARY", "Blocking throws a piercing Sword that cripples. Lv.2: " + atkRes + " damage is doubled."));
