@@ -106,82 +106,82 @@ public static class UpgradeDatabase
         string spellName, spellThiefName;
         GetSpellNames(spec, chosenSpellId, out spellName, out spellThiefName);
 
-        List<UpgradeOption> rl = new List<UpgradeOption>();
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_AttackDamage, "Attack Damage", "Increases attack damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Cleave, "Attack Cleave", "Increases attack aoe damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_AttackSpeed, "Attack Speed", "Increases attack speed."));
+        List<UpgradeOption> options = new List<UpgradeOption>();
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_AttackDamage, "Attack Damage", "Increases attack damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Cleave, "Attack Cleave", "Increases attack aoe damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_AttackSpeed, "Attack Speed", "Increases attack speed."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDamage, spellName + " Power", "Increases " + spellName + " power."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellCooldown, spellName + " Cooldown", "Reduces " + spellName + "'s cooldown."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDuration, spellName + " Duration", "Increases " + spellName + " duration."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellAoe, spellName + " AoE", "Increases " + spellName + " aoe."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDamage, spellName + " Power", "Increases " + spellName + " power."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellCooldown, spellName + " Cooldown", "Reduces " + spellName + "'s cooldown."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellDuration, spellName + " Duration", "Increases " + spellName + " duration."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SpellAoe, spellName + " AoE", "Increases " + spellName + " aoe."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceDamage, resource + " Damage", "Increases " + resource + " damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceOnAttack, resourceDesc??"", "Attacks grant more " + resourceDesc + "."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceDamage, resource + " Damage", "Increases " + resource + " damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceOnAttack, resourceDesc??"", "Attacks grant more " + resourceDesc + "."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryAttack, secItem, "Every attack fires a " + secItem + "."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryDamage, secItem + " Damage", secItem + " attacks deal increased damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryChain, secItem + " Chain", secItem + " attacks chain."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryAttack, secItem, "Every attack fires a " + secItem + "."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryDamage, secItem + " Damage", secItem + " attacks deal increased damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryChain, secItem + " Chain", secItem + " attacks chain."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetCount, "Pet Gobbo", "Gain a Pet Gobbo."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetDamage, "Pet Damage", "Stronger Pet Gobbos!"));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetAmount, "Pet Amount", "More Pet Gobbos!"));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetSpeed, "Pet Speed", "Faster Pet Gobbos!"));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetCount, "Pet Gobbo", "Gain a Pet Gobbo."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetDamage, "Pet Damage", "Stronger Pet Gobbos!"));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetAmount, "Pet Amount", "More Pet Gobbos!"));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetSpeed, "Pet Speed", "Faster Pet Gobbos!"));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_KillAllNonBossGobbos, "BOOM button", "Kills all non-boss Gobbos on screen."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_KillAllNonBossGobbos, "BOOM button", "Kills all non-boss Gobbos on screen."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleAttack, "Arrow Tower", "Your castle gains a multishooting arrow tower."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleDamage, "Arrow Tower Damage", "Increase Arrow Tower damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleAmount, "Arrow Tower Speed", "Increase Arrow Tower speed."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleStream, "Arrow Tower Multishot", "Increase Arrow Tower multishot."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleAttack, "Arrow Tower", "Your castle gains a multishooting arrow tower."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleDamage, "Arrow Tower Damage", "Increase Arrow Tower damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleAmount, "Arrow Tower Speed", "Increase Arrow Tower speed."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleStream, "Arrow Tower Multishot", "Increase Arrow Tower multishot."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCripple, "Snowball Tower", "Your castle gains a piercing Snowball Tower."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCrippleDamage, "Snowball Tower Damage", "Increase Snowball Tower damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCrippleSpeed, "Snowball Tower Speed", "Increase Snowball Tower speed."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCrippleDuration, "Snowball Tower Duration", "Increase Snowball Tower cripple duration."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCripple, "Snowball Tower", "Your castle gains a piercing Snowball Tower."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCrippleDamage, "Snowball Tower Damage", "Increase Snowball Tower damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCrippleSpeed, "Snowball Tower Speed", "Increase Snowball Tower speed."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleCrippleDuration, "Snowball Tower Duration", "Increase Snowball Tower cripple duration."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaser, "Laser Tower", "Your castle gains a chaining Laser Tower."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaserDamage, "Laser Tower Damage", "Increase Laser Tower damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaserSpeed, "Laser Tower Speed", "Increase Laser Tower speed."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaserChain, "Laser Tower Chain", "Increase Laser Tower chaining."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaser, "Laser Tower", "Your castle gains a chaining Laser Tower."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaserDamage, "Laser Tower Damage", "Increase Laser Tower damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaserSpeed, "Laser Tower Speed", "Increase Laser Tower speed."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleLaserChain, "Laser Tower Chain", "Increase Laser Tower chaining."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBomb, "Bomb Tower", "Your castle gains a splashing Bomb Tower."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBombDamage, "Bomb Tower Damage", "Increase Bomb Tower damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBombSpeed, "Bomb Tower Speed", "Increase Bomb Tower speed."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBombAoe, "Bomb Tower AoE", "Increase Bomb Tower AoE."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBomb, "Bomb Tower", "Your castle gains a splashing Bomb Tower."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBombDamage, "Bomb Tower Damage", "Increase Bomb Tower damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBombSpeed, "Bomb Tower Speed", "Increase Bomb Tower speed."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_CastleBombAoe, "Bomb Tower AoE", "Increase Bomb Tower AoE."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Immolate, "Immolate", "Deal damage around you."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ImmolateDamage, "Immolate Damage", "Increase Immolate damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ImmolateFrequency, "Immolate Speed", "Increase Immolate speed."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ImmolateAoe, "Immolate AoE", "Increase Immolate aoe."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Immolate, "Immolate", "Deal damage around you."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ImmolateDamage, "Immolate Damage", "Increase Immolate damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ImmolateFrequency, "Immolate Speed", "Increase Immolate speed."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ImmolateAoe, "Immolate AoE", "Increase Immolate aoe."));
 
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Barricade, "Barricade", "Spawns Barricades in front of enemies."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_BarricadeDamage, "Barricade Damage", "Increase Barricade thorns damage."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_BarricadeHp, "Barricade HP", "Increase Barricade health."));
-        rl.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_BarricadeSpeed, "Barricade Speed", "Increase Barricade spawn rate."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_Barricade, "Barricade", "Spawns Barricades in front of enemies."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_BarricadeDamage, "Barricade Damage", "Increase Barricade thorns damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_BarricadeHp, "Barricade HP", "Increase Barricade health."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_BarricadeSpeed, "Barricade Speed", "Increase Barricade spawn rate."));
 
-        return rl;
+        return options;
     }
 
     public static List<UpgradeOption> GetRelicOptions()
     {
-        List<UpgradeOption> rel = new List<UpgradeOption>();
-        rel.Add(new UpgradeOption(UpgradeCategory.Relic, UpgradeId.Relic_CastleRegen, "Regen", "The Castle regenerates 2 HP after every boss level. Lv.2+: +2 HP."));
-        rel.Add(new UpgradeOption(UpgradeCategory.Relic, UpgradeId.Relic_CastleMaxHealth, "Health", "+5 maximum Castle HP. Lv.2+: +5 maximum Castle HP."));
-        rel.Add(new UpgradeOption(UpgradeCategory.Relic, UpgradeId.Relic_FreezeCripple, "Freeze", "When a Gobbo reaches the Castle, Freeze then Cripple all Gobbos once per level. Lv.2+: +1s duration and +1 dmg."));
-        return rel;
+        List<UpgradeOption> relics = new List<UpgradeOption>();
+        relics.Add(new UpgradeOption(UpgradeCategory.Relic, UpgradeId.Relic_CastleRegen, "Regen", "The Castle regenerates 2 HP after every boss level. Lv.2+: +2 HP."));
+        relics.Add(new UpgradeOption(UpgradeCategory.Relic, UpgradeId.Relic_CastleMaxHealth, "Health", "+5 maximum Castle HP. Lv.2+: +5 maximum Castle HP."));
+        relics.Add(new UpgradeOption(UpgradeCategory.Relic, UpgradeId.Relic_FreezeCripple, "Freeze", "When a Gobbo reaches the Castle, Freeze then Cripple all Gobbos once per level. Lv.2+: +1s duration and +1 dmg."));
+        return relics;
     }
 
     public static List<UpgradeOption> GetMutatorOptions()
     {
-        List<UpgradeOption> mu = new List<UpgradeOption>();
-        mu.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_MoreGobbos, "More Normal Gobbos!", "Increase amount of Normal Gobbos."));
-        mu.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_FastSlowGobboAmount, "More Special Gobbos!", "Increase amount of Special Gobbos."));
-        mu.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_ExtraBoss, "Stronger Boss Gobbos!", "Increase health of Boss Gobbos."));
-        mu.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_BossAmount, "More Boss Gobbos!", "Increase amount of spawned Boss Gobbos."));
-        mu.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_NormalGobboHp, "Stronger Normal Gobbos!", "Increase health of Normal Gobbos."));
-        mu.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_FastSlowGobboHp, "Stronger Special Gobbos!", "Increase health of Special Gobbos."));
-        return mu;
+        List<UpgradeOption> mutators = new List<UpgradeOption>();
+        mutators.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_MoreGobbos, "More Normal Gobbos!", "Increase amount of Normal Gobbos."));
+        mutators.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_FastSlowGobboAmount, "More Special Gobbos!", "Increase amount of Special Gobbos."));
+        mutators.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_ExtraBoss, "Stronger Boss Gobbos!", "Increase health of Boss Gobbos."));
+        mutators.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_BossAmount, "More Boss Gobbos!", "Increase amount of spawned Boss Gobbos."));
+        mutators.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_NormalGobboHp, "Stronger Normal Gobbos!", "Increase health of Normal Gobbos."));
+        mutators.Add(new UpgradeOption(UpgradeCategory.Mutator, UpgradeId.Mutator_FastSlowGobboHp, "Stronger Special Gobbos!", "Increase health of Special Gobbos."));
+        return mutators;
     }
 
     public static List<UpgradeOption> GetItemOptions(string spec, UpgradeId spellId)
