@@ -94,14 +94,14 @@ public static class UpgradeDatabase
     public static List<UpgradeOption> GetRogueliteOptions(string spec, UpgradeId chosenSpellId)
     {
         string s = spec.ToLowerInvariant();
-        string secItem, resource, resourceDesc;
-        if (s.Contains("axe")) { secItem = "Handaxe"; resource = "Rage"; resourceDesc = "Rage gained"; }
-        else if (s.Contains("shield")) { secItem = "Shield"; resource = "Block"; resourceDesc = "Block gained"; }
-        else if (s.Contains("bow")) { secItem = "Arrow"; resource = "Focus"; resourceDesc = "Focus gained"; }
-        else if (s.Contains("dagger")) { secItem = "Shuriken"; resource = "Max Poison"; resourceDesc = "Poison applied"; }
-        else if (s.Contains("fire")) { secItem = "Firebolt"; resource = "Burn"; resourceDesc = "Burn applied"; }
-        else if (s.Contains("shaman")) { secItem = "Spark"; resource = "Lightning"; resourceDesc = "Overload gained"; }
-        else { secItem = "Icicle"; resource = "Freeze"; resourceDesc = "Cold applied"; }
+        string secondaryName, resource, resourceDesc;
+        if (s.Contains("axe")) { secondaryName = "Handaxe"; resource = "Rage"; resourceDesc = "Rage gained"; }
+        else if (s.Contains("shield")) { secondaryName = "Shield"; resource = "Block"; resourceDesc = "Block gained"; }
+        else if (s.Contains("bow")) { secondaryName = "Arrow"; resource = "Focus"; resourceDesc = "Focus gained"; }
+        else if (s.Contains("dagger")) { secondaryName = "Shuriken"; resource = "Max Poison"; resourceDesc = "Poison applied"; }
+        else if (s.Contains("fire")) { secondaryName = "Firebolt"; resource = "Burn"; resourceDesc = "Burn applied"; }
+        else if (s.Contains("shaman")) { secondaryName = "Spark"; resource = "Lightning"; resourceDesc = "Overload gained"; }
+        else { secondaryName = "Icicle"; resource = "Freeze"; resourceDesc = "Cold applied"; }
 
         string spellName, spellThiefName;
         GetSpellNames(spec, chosenSpellId, out spellName, out spellThiefName);
@@ -119,9 +119,9 @@ public static class UpgradeDatabase
         options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceDamage, resource + " Damage", "Increases " + resource + " damage."));
         options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_ResourceOnAttack, resourceDesc??"", "Attacks grant more " + resourceDesc + "."));
 
-        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryAttack, secItem, "Every attack fires a " + secItem + "."));
-        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryDamage, secItem + " Damage", secItem + " attacks deal increased damage."));
-        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryChain, secItem + " Chain", secItem + " attacks chain."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryAttack, secondaryName, "Every attack fires a " + secondaryName + "."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryDamage, secondaryName + " Damage", secondaryName + " attacks deal increased damage."));
+        options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_SecondaryChain, secondaryName + " Chain", secondaryName + " attacks chain."));
 
         options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetCount, "Pet Gobbo", "Gain a Pet Gobbo."));
         options.Add(new UpgradeOption(UpgradeCategory.RogueliteUpgrade, UpgradeId.Roguelite_PetDamage, "Pet Damage", "Stronger Pet Gobbos!"));
@@ -187,14 +187,14 @@ public static class UpgradeDatabase
     public static List<UpgradeOption> GetItemOptions(string spec, UpgradeId spellId)
     {
         string s = spec.ToLowerInvariant();
-        string secItem, secCall, atkRes;
-        if (s.Contains("axe")) { secItem = "Handaxe"; secCall = "a Handaxe"; atkRes = "Rage Attack"; }
-        else if (s.Contains("shield")) { secItem = "Shield"; secCall = "a Shield"; atkRes = "Block"; }
-        else if (s.Contains("bow")) { secItem = "Arrow"; secCall = "an Arrow"; atkRes = "Focus Shot"; }
-        else if (s.Contains("dagger")) { secItem = "Shuriken"; secCall = "a Shuriken"; atkRes = "Poison"; }
-        else if (s.Contains("fire")) { secItem = "Firebolt"; secCall = "a Firebolt"; atkRes = "Burn"; }
-        else if (s.Contains("shaman")) { secItem = "Spark"; secCall = "a Spark"; atkRes = "Lightning"; }
-        else { secItem = "Icicle"; secCall = "an Icicle"; atkRes = "Freeze"; }
+        string secondaryName, secondaryWithArticle, resourceAttack;
+        if (s.Contains("axe")) { secondaryName = "Handaxe"; secondaryWithArticle = "a Handaxe"; resourceAttack = "Rage Attack"; }
+        else if (s.Contains("shield")) { secondaryName = "Shield"; secondaryWithArticle = "a Shield"; resourceAttack = "Block"; }
+        else if (s.Contains("bow")) { secondaryName = "Arrow"; secondaryWithArticle = "an Arrow"; resourceAttack = "Focus Shot"; }
+        else if (s.Contains("dagger")) { secondaryName = "Shuriken"; secondaryWithArticle = "a Shuriken"; resourceAttack = "Poison"; }
+        else if (s.Contains("fire")) { secondaryName = "Firebolt"; secondaryWithArticle = "a Firebolt"; resourceAttack = "Burn"; }
+        else if (s.Contains("shaman")) { secondaryName = "Spark"; secondaryWithArticle = "a Spark"; resourceAttack = "Lightning"; }
+        else { secondaryName = "Icicle"; secondaryWithArticle = "an Icicle"; resourceAttack = "Freeze"; }
 
         string spellName, spellThiefName;
         GetSpellNames(spec, spellId, out spellName, out spellThiefName);
@@ -205,7 +205,7 @@ public static class UpgradeDatabase
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Pierce, "Pierce", "Every 3rd attack pierces. Lv.2: every 2nd attack."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Splash, "Splash", "Every 3rd attack splashes. Lv.2: every 2nd attack."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Crit, "Crit", "Every 3rd attack crits. Lv.2: every 2nd attack."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Secondary, secItem??"", "Attacks fires " + secCall + " Lv.2: +1 chain."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Secondary, secondaryName??"", "Attacks fires " + secondaryWithArticle + " Lv.2: +1 chain."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Pet, "Pet", "Gain a Pet Gobbo. Pet Gobbos attack twice as fast. Lv.2: Gain a Big-Ass Pet Gobbo"));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Status, "Status", "Attacks apply a random status each attack. Lv.2: Spells apply a random status."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Payoff, "Payoff", "Occasionally gain Rage Attack, Focus Shot, or 2 Block at random. Lv.2: Twice as often."));
@@ -215,20 +215,20 @@ public static class UpgradeDatabase
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_CastleBomb, "Castle Bomb", "Castle Bomb attacks gain multishot. Lv.2: More multishot."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Immolate, "Immolate", "Immolate applies cripple. Lv.2: Your attacks also trigger Immolate."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Barricade, "Barricade", "Barricade attackers are crippled. Lv.2: Barricades deal AoE damage when destroyed."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Power, "Power", "Increased Attack damage, " + spellName + " power, " + atkRes + " damage. Lv.2: Double power."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_AttackAmp, "Attack Amp", "50% " + spellName + " Power counts as Attack Damage. Lv.2: 50% " + atkRes + " Damage counts as Attack Damage."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_SpellAmp, spellName + " Amp", "50% " + atkRes + " Damage counts as " + spellName + " Power. Lv.2: 50% Attack Damage counts as " + spellName + " Power."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_ResourceAmp, atkRes + " Amp", "50% Attack Damage counts as " + atkRes + " Damage. Lv.2: 50% " + spellName + " Power counts as " + atkRes + " Damage."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Power, "Power", "Increased Attack damage, " + spellName + " power, " + resourceAttack + " damage. Lv.2: Double power."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_AttackAmp, "Attack Amp", "50% " + spellName + " Power counts as Attack Damage. Lv.2: 50% " + resourceAttack + " Damage counts as Attack Damage."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_SpellAmp, spellName + " Amp", "50% " + resourceAttack + " Damage counts as " + spellName + " Power. Lv.2: 50% Attack Damage counts as " + spellName + " Power."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_ResourceAmp, resourceAttack + " Amp", "50% Attack Damage counts as " + resourceAttack + " Damage. Lv.2: 50% " + spellName + " Power counts as " + resourceAttack + " Damage."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Twinspell, "Twinspell", "Occasionally cast " + spellName + ". Lv.2: Twice as often."));
         items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Spellthief, "Spellthief", "Occasionally cast " + spellThiefName + ". Lv.2: Twice as often."));
 
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Axe, "LEGENDARY", "Rage Attacks chains. Lv.2: " + atkRes + " damage is doubled."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Shield, "LEGENDARY", "Blocking throws a piercing Sword that cripples. Lv.2: " + atkRes + " damage is doubled."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Bow, "LEGENDARY", "Focus Shot splits. Lv.2: " + atkRes + " damage is doubled."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Dagger, "LEGENDARY", "Attacks apply Poison and deal damage in an AoE. Lv.2: " + atkRes + " damage is doubled."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Fire, "LEGENDARY", "Attacks apply Burn and deal damage in an AoE. Lv.2: " + atkRes + " damage is doubled."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Frost, "LEGENDARY", "Attacks apply Cold and deal damage in an AoE. Lv.2: " + atkRes + " damage is doubled."));
-        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Shaman, "LEGENDARY", "Attacks apply Shock and deal damage in an AoE. Lv.2: " + atkRes + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Axe, "LEGENDARY", "Rage Attacks chains. Lv.2: " + resourceAttack + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Shield, "LEGENDARY", "Blocking throws a piercing Sword that cripples. Lv.2: " + resourceAttack + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Bow, "LEGENDARY", "Focus Shot splits. Lv.2: " + resourceAttack + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Dagger, "LEGENDARY", "Attacks apply Poison and deal damage in an AoE. Lv.2: " + resourceAttack + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Fire, "LEGENDARY", "Attacks apply Burn and deal damage in an AoE. Lv.2: " + resourceAttack + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Frost, "LEGENDARY", "Attacks apply Cold and deal damage in an AoE. Lv.2: " + resourceAttack + " damage is doubled."));
+        items.Add(new UpgradeOption(UpgradeCategory.Item, UpgradeId.Item_Legendary_Shaman, "LEGENDARY", "Attacks apply Shock and deal damage in an AoE. Lv.2: " + resourceAttack + " damage is doubled."));
 
         return items;
     }
