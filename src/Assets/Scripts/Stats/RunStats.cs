@@ -291,16 +291,16 @@ public static class RunStats
         return final.ToString();
     }
 
-    private static string FormatPercent(int damage, int totalDamage)
+    private static string FormatPercent(int damageValue, int totalDamage)
     {
-        float percent = totalDamage > 0 ? 100f * damage / totalDamage : 0f;
+        float percent = totalDamage > 0 ? 100f * damageValue / totalDamage : 0f;
         return percent.ToString("N0", CultureInfo.InvariantCulture) + "%";
     }
 
     // Zero elapsed time shows a rate of zero.
-    private static string FormatDps(int damage, float durationSeconds)
+    private static string FormatDps(int damageValue, float durationSeconds)
     {
-        float dps = durationSeconds > 0f ? damage / durationSeconds : 0f;
+        float dps = durationSeconds > 0f ? damageValue / durationSeconds : 0f;
         return dps.ToString("N1", CultureInfo.InvariantCulture);
     }
 
