@@ -22,7 +22,7 @@ public partial class PlayerController : MonoBehaviour
         return;
     }
     appliedUpgradesList.Add(upgrade);
-    Debug.Log($"Applying Upgrade: {upgrade.title} (ID: {(object) upgrade.id})");
+    Debug.Log($"Applying Upgrade: {upgrade.title} (ID: {upgrade.id})");
     switch (upgrade.id)
     {
       case UpgradeId.Passive_Axe_OverflowRetain:
@@ -325,7 +325,7 @@ public partial class PlayerController : MonoBehaviour
         break;
       case UpgradeId.Roguelite_CastleAttack:
         hasRogueliteCastleAttack = true;
-        if ((UnityEngine.Object) GameManager.Instance != (UnityEngine.Object) null)
+        if (GameManager.Instance != null)
         {
           GameManager.Instance.AddCastleSecondaryAttack();
           break;
@@ -382,10 +382,10 @@ public partial class PlayerController : MonoBehaviour
   {
     foreach (Enemy activeEnemy in EnemyRegistry.ActiveEnemies)
     {
-      if ((UnityEngine.Object) activeEnemy != (UnityEngine.Object) null && activeEnemy.GobboType != GobboType.Boss && !activeEnemy.IsDead)
+      if (activeEnemy != null && activeEnemy.GobboType != GobboType.Boss && !activeEnemy.IsDead)
         activeEnemy.TakeDamage(999999, new Vector3?(), DamageSource.None);
     }
-    Debug.Log((object) "Kill all non-boss Gobbos triggered!");
+    Debug.Log("Kill all non-boss Gobbos triggered!");
   }
 
   public void SpawnPetGobbo(bool isRoguelitePet)
@@ -394,16 +394,16 @@ public partial class PlayerController : MonoBehaviour
     if (isRoguelitePet)
       ++roguelitePetGobboCount;
     GameObject gObj;
-    if ((UnityEngine.Object) petGobboPrefab != (UnityEngine.Object) null)
+    if (petGobboPrefab != null)
     {
       gObj = UnityEngine.Object.Instantiate<GameObject>(petGobboPrefab, transform.position, Quaternion.identity);
     }
     else
     {
-      gObj = new GameObject($"PetGobbo_{(object) petGobboCount}");
+      gObj = new GameObject($"PetGobbo_{petGobboCount}");
     }
     PetGobbo petGobbo = gObj.GetComponent<PetGobbo>();
-    if ((UnityEngine.Object) petGobbo == (UnityEngine.Object) null)
+    if (petGobbo == null)
       petGobbo = gObj.AddComponent<PetGobbo>();
     petGobbo.Setup(this, petGobboCount - 1, projectilePrefab);
     activePetGobbos.Add(petGobbo);
@@ -430,7 +430,7 @@ public partial class PlayerController : MonoBehaviour
       return;
     float interval = 1f / (float) (1.0 + 0.30000001192092896 * (double) barricadeSpeedLevel);
     barricadeTimer += Time.deltaTime;
-    while ((double) barricadeTimer >= (double) interval)
+    while (barricadeTimer >= interval)
     {
       barricadeTimer -= interval;
       SpawnBarricade();
@@ -439,8 +439,8 @@ public partial class PlayerController : MonoBehaviour
 
   private void SpawnBarricade()
   {
-    Enemy foundEnemy = (UnityEngine.Object) GameManager.Instance != (UnityEngine.Object) null ? GameManager.Instance.FindRandomEnemyInCastleRange() : FindRandomEnemy();
-    if ((UnityEngine.Object) foundEnemy == (UnityEngine.Object) null)
+    Enemy foundEnemy = GameManager.Instance != null ? GameManager.Instance.FindRandomEnemyInCastleRange() : FindRandomEnemy();
+    if (foundEnemy == null)
       return;
     int heldItemLevel = GetHeldItemLevel(UpgradeId.Item_Barricade);
     bool stopOnEnemies = heldItemLevel > 0;
@@ -451,11 +451,11 @@ public partial class PlayerController : MonoBehaviour
 
   private void UpdateImmolate()
   {
-    if (!hasImmolate || (double) immolateFrequency <= 0.0)
+    if (!hasImmolate || immolateFrequency <= 0f)
       return;
     float interval = immolateBaseSpeed / immolateFrequency;
     immolateTimer += Time.deltaTime;
-    while ((double) immolateTimer >= (double) interval)
+    while (immolateTimer >= interval)
     {
       immolateTimer -= interval;
       TriggerImmolate();
@@ -467,12 +467,12 @@ public partial class PlayerController : MonoBehaviour
     float radius = baseImmolateRadius + immolateAoe;
     int damageMultiplier = GetHeldItemLevel(UpgradeId.Item_Immolate) >= 2 ? 1 : 1;
     int damage = (1 + immolateDamage) * damageMultiplier;
-    Collider2D[] hits = Physics2D.OverlapCircleAll((Vector2) transform.position, radius);
+    Collider2D[] hits = Physics2D.OverlapCircleAll(transform.position, radius);
     bool hitAny = false;
     foreach (Collider2D hit in hits)
     {
       Enemy component = hit.GetComponent<Enemy>();
-      if ((UnityEngine.Object) component != (UnityEngine.Object) null && !component.IsDead)
+      if (component != null && !component.IsDead)
       {
         component.TakeDamage(damage, new Vector3?(), DamageSource.Immolate);
         hitAny = true;
@@ -502,10 +502,10 @@ public partial class PlayerController : MonoBehaviour
     if (lesserAttackQueue <= 0)
       QueueLesserAttacks();
     float remaining = Time.deltaTime;
-    while ((double) remaining > 0.0 && lesserAttackQueue > 0)
+    while (remaining > 0f && lesserAttackQueue > 0)
     {
       float untilNext = Mathf.Max(0.0f, lesserAttackInterval - lesserAttackTimer);
-      if ((double) remaining < (double) untilNext)
+      if (remaining < untilNext)
       {
         lesserAttackTimer += remaining;
         break;
@@ -520,7 +520,7 @@ public partial class PlayerController : MonoBehaviour
   {
     foreach (Enemy activeEnemy in EnemyRegistry.ActiveEnemies)
     {
-      if ((UnityEngine.Object) activeEnemy != (UnityEngine.Object) null && !activeEnemy.IsDead && (double) activeEnemy.transform.position.x <= -16.0)
+      if (activeEnemy != null && !activeEnemy.IsDead && activeEnemy.transform.position.x <= -16f)
       {
         UseKillAllGobbos();
         break;
@@ -530,7 +530,7 @@ public partial class PlayerController : MonoBehaviour
 
   private void UpdateWobble()
   {
-    if ((UnityEngine.Object) spriteRenderer == (UnityEngine.Object) null)
+    if (spriteRenderer == null)
       return;
     if (!VisualSettings.ShowAnimations)
     {
@@ -538,8 +538,8 @@ public partial class PlayerController : MonoBehaviour
     }
     else
     {
-      bool isMoving = (double) movementInput.sqrMagnitude > 0.009999999776482582;
-      if (isAutoMode && (double) autoMoveVelocity.sqrMagnitude > 0.10000000149011612)
+      bool isMoving = movementInput.sqrMagnitude > 0.01f;
+      if (isAutoMode && autoMoveVelocity.sqrMagnitude > 0.1f)
         isMoving = true;
       if (isMoving)
       {
@@ -576,17 +576,17 @@ public partial class PlayerController : MonoBehaviour
     if (isAutoMode)
     {
       Enemy autoTarget = GetAutoTarget();
-      if ((UnityEngine.Object) autoTarget != (UnityEngine.Object) null)
+      if (autoTarget != null)
       {
         Vector3 desired = autoTarget.transform.position + Vector3.left * 2.5f;
         Vector3 clampedPlayerPosition = GetClampedPlayerPosition(desired);
         Vector2 toDesired = (Vector2) clampedPlayerPosition - (Vector2) transform.position;
-        if ((double) toDesired.sqrMagnitude > 0.0024999999441206455)
+        if (toDesired.sqrMagnitude > 0.0025f)
           movementInput = toDesired.normalized;
         else
           movementInput = Vector2.zero;
         Vector2 toTarget = (Vector2) autoTarget.transform.position - (Vector2) transform.position;
-        if ((double) toTarget.sqrMagnitude > 0.009999999776482582)
+        if (toTarget.sqrMagnitude > 0.01f)
           facingDirection = toTarget.normalized;
       }
       else
@@ -612,7 +612,7 @@ public partial class PlayerController : MonoBehaviour
           ++horizontal;
       }
       movementInput = new Vector2(horizontal, vertical).normalized;
-      if ((double) movementInput.sqrMagnitude <= 0.009999999776482582)
+      if (movementInput.sqrMagnitude <= 0.01f)
         return;
       facingDirection = movementInput;
     }
@@ -624,7 +624,7 @@ public partial class PlayerController : MonoBehaviour
     {
       autoMovePausedAfterTeleport = false;
       autoMoveVelocity = Vector3.zero;
-      if ((UnityEngine.Object) rb != (UnityEngine.Object) null)
+      if (rb != null)
         rb.linearVelocity = Vector2.zero;
     }
     else
@@ -632,12 +632,12 @@ public partial class PlayerController : MonoBehaviour
       if (isAutoMode)
       {
         Enemy autoTarget = GetAutoTarget();
-        if ((UnityEngine.Object) autoTarget != (UnityEngine.Object) null)
+        if (autoTarget != null)
         {
           float offset = resourceName == "Block" || payoffBlock > 0 || hasImmolate ? 1f : 2.5f;
           Vector3 target = autoTarget.transform.position + Vector3.left * offset;
           Vector3 clampedPlayerPosition = GetClampedPlayerPosition(target);
-          if ((UnityEngine.Object) rb != (UnityEngine.Object) null)
+          if (rb != null)
           {
             Vector3 position = transform.position;
             Vector3 smoothly = Vector3.SmoothDamp(position, clampedPlayerPosition, ref autoMoveVelocity, 0.15f, moveSpeed);
@@ -649,7 +649,7 @@ public partial class PlayerController : MonoBehaviour
         }
         autoMoveVelocity = Vector3.zero;
       }
-      if ((UnityEngine.Object) rb != (UnityEngine.Object) null)
+      if (rb != null)
         rb.linearVelocity = movementInput * moveSpeed;
       else
         transform.position += (Vector3) (movementInput * moveSpeed * Time.fixedDeltaTime);
@@ -658,9 +658,9 @@ public partial class PlayerController : MonoBehaviour
 
   public Vector3 GetClampedPlayerPosition(Vector3 pos)
   {
-    if ((UnityEngine.Object) mainCam == (UnityEngine.Object) null)
+    if (mainCam == null)
       mainCam = Camera.main;
-    if ((UnityEngine.Object) mainCam == (UnityEngine.Object) null || !mainCam.orthographic)
+    if (mainCam == null || !mainCam.orthographic)
       return pos;
     float orthographicSize = mainCam.orthographicSize;
     float halfWidth = orthographicSize * mainCam.aspect;
@@ -677,9 +677,9 @@ public partial class PlayerController : MonoBehaviour
 
   public Vector3 GetClampedSpellPosition(Vector3 pos)
   {
-    if ((UnityEngine.Object) mainCam == (UnityEngine.Object) null)
+    if (mainCam == null)
       mainCam = Camera.main;
-    if ((UnityEngine.Object) mainCam == (UnityEngine.Object) null || !mainCam.orthographic)
+    if (mainCam == null || !mainCam.orthographic)
       return pos;
     float orthographicSize = mainCam.orthographicSize;
     float halfWidth = orthographicSize * mainCam.aspect;
@@ -702,7 +702,7 @@ public partial class PlayerController : MonoBehaviour
   private void ClampPosition()
   {
     Vector3 clamped = GetClampedPlayerPosition(transform.position);
-    if ((UnityEngine.Object) rb != (UnityEngine.Object) null)
+    if (rb != null)
     {
       rb.position = (Vector2) clamped;
     }
