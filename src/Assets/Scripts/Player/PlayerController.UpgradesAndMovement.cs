@@ -383,7 +383,7 @@ public partial class PlayerController : MonoBehaviour
     foreach (Enemy activeEnemy in EnemyRegistry.ActiveEnemies)
     {
       if (activeEnemy != null && activeEnemy.GobboType != GobboType.Boss && !activeEnemy.IsDead)
-        activeEnemy.TakeDamage(999999, new Vector3?(), DamageSource.None);
+        activeEnemy.TakeDamage(999999, null, DamageSource.None);
     }
     Debug.Log("Kill all non-boss Gobbos triggered!");
   }
@@ -396,7 +396,7 @@ public partial class PlayerController : MonoBehaviour
     GameObject gObj;
     if (petGobboPrefab != null)
     {
-      gObj = UnityEngine.Object.Instantiate<GameObject>(petGobboPrefab, transform.position, Quaternion.identity);
+      gObj = Instantiate(petGobboPrefab, transform.position, Quaternion.identity);
     }
     else
     {
@@ -474,7 +474,7 @@ public partial class PlayerController : MonoBehaviour
       Enemy component = hit.GetComponent<Enemy>();
       if (component != null && !component.IsDead)
       {
-        component.TakeDamage(damage, new Vector3?(), DamageSource.Immolate);
+        component.TakeDamage(damage, null, DamageSource.Immolate);
         hitAny = true;
         if (GetHeldItemLevel(UpgradeId.Item_Immolate) > 0)
           component.StatusEffects.ApplyCripple(2f, DamageSource.Immolate);
