@@ -393,18 +393,18 @@ public partial class PlayerController : MonoBehaviour
     ++petGobboCount;
     if (isRoguelitePet)
       ++roguelitePetGobboCount;
-    GameObject gObj;
+    GameObject petObject;
     if (petGobboPrefab != null)
     {
-      gObj = Instantiate(petGobboPrefab, transform.position, Quaternion.identity);
+      petObject = Instantiate(petGobboPrefab, transform.position, Quaternion.identity);
     }
     else
     {
-      gObj = new GameObject($"PetGobbo_{petGobboCount}");
+      petObject = new GameObject($"PetGobbo_{petGobboCount}");
     }
-    PetGobbo petGobbo = gObj.GetComponent<PetGobbo>();
+    PetGobbo petGobbo = petObject.GetComponent<PetGobbo>();
     if (petGobbo == null)
-      petGobbo = gObj.AddComponent<PetGobbo>();
+      petGobbo = petObject.AddComponent<PetGobbo>();
     petGobbo.Setup(this, petGobboCount - 1, projectilePrefab);
     activePetGobbos.Add(petGobbo);
   }
@@ -442,9 +442,9 @@ public partial class PlayerController : MonoBehaviour
     Enemy foundEnemy = GameManager.Instance != null ? GameManager.Instance.FindRandomEnemyInCastleRange() : FindRandomEnemy();
     if (foundEnemy == null)
       return;
-    int heldItemLevel = GetHeldItemLevel(UpgradeId.Item_Barricade);
-    bool stopOnEnemies = heldItemLevel > 0;
-    bool fastConstruction = stopOnEnemies && heldItemLevel >= 2;
+    int barricadeItemLevel = GetHeldItemLevel(UpgradeId.Item_Barricade);
+    bool stopOnEnemies = barricadeItemLevel > 0;
+    bool fastConstruction = stopOnEnemies && barricadeItemLevel >= 2;
     Vector3 position = foundEnemy.transform.position + Vector3.left * 1.5f;
     Barricade.Spawn(position, 1 + barricadeHp, 5f, 1 + barricadeDamage, stopOnEnemies, fastConstruction);
   }
@@ -471,13 +471,13 @@ public partial class PlayerController : MonoBehaviour
     bool hitAny = false;
     foreach (Collider2D hit in hits)
     {
-      Enemy component = hit.GetComponent<Enemy>();
-      if (component != null && !component.IsDead)
+      Enemy enemy = hit.GetComponent<Enemy>();
+      if (enemy != null && !enemy.IsDead)
       {
-        component.TakeDamage(damage, null, DamageSource.Immolate);
+        enemy.TakeDamage(damage, null, DamageSource.Immolate);
         hitAny = true;
         if (GetHeldItemLevel(UpgradeId.Item_Immolate) > 0)
-          component.StatusEffects.ApplyCripple(2f, DamageSource.Immolate);
+          enemy.StatusEffects.ApplyCripple(2f, DamageSource.Immolate);
       }
     }
     if (!hitAny)
@@ -599,16 +599,16 @@ public partial class PlayerController : MonoBehaviour
     {
       float horizontal = 0.0f;
       float vertical = 0.0f;
-      Keyboard current = Keyboard.current;
-      if (current != null)
+      Keyboard keyboard = Keyboard.current;
+      if (keyboard != null)
       {
-        if (current.wKey.isPressed || current.upArrowKey.isPressed)
+        if (keyboard.wKey.isPressed || keyboard.upArrowKey.isPressed)
           ++vertical;
-        if (current.sKey.isPressed || current.downArrowKey.isPressed)
+        if (keyboard.sKey.isPressed || keyboard.downArrowKey.isPressed)
           --vertical;
-        if (current.aKey.isPressed || current.leftArrowKey.isPressed)
+        if (keyboard.aKey.isPressed || keyboard.leftArrowKey.isPressed)
           --horizontal;
-        if (current.dKey.isPressed || current.rightArrowKey.isPressed)
+        if (keyboard.dKey.isPressed || keyboard.rightArrowKey.isPressed)
           ++horizontal;
       }
       movementInput = new Vector2(horizontal, vertical).normalized;
@@ -640,8 +640,8 @@ public partial class PlayerController : MonoBehaviour
           if (rb != null)
           {
             Vector3 position = transform.position;
-            Vector3 smoothly = Vector3.SmoothDamp(position, clampedPlayerPosition, ref autoMoveVelocity, 0.15f, moveSpeed);
-            rb.linearVelocity = (Vector2) ((smoothly - position) / Time.fixedDeltaTime);
+            Vector3 smoothed = Vector3.SmoothDamp(position, clampedPlayerPosition, ref autoMoveVelocity, 0.15f, moveSpeed);
+            rb.linearVelocity = (Vector2) ((smoothed - position) / Time.fixedDeltaTime);
           }
           else
             transform.position = Vector3.SmoothDamp(transform.position, clampedPlayerPosition, ref autoMoveVelocity, 0.15f, moveSpeed);
