@@ -310,17 +310,17 @@ public partial class PlayerController : MonoBehaviour
         lastDisplayedNumberOnly = numberOnly;
 
         // Text color follows the chosen spec color when selected; otherwise falls back to legacy resource colors.
-        Color creditColor = Color.white;
+        Color resourceColor = Color.white;
         if (isShamanResourceOrb)
-            creditColor = CharacterSelectionData.ShamanThemeColor;
+            resourceColor = CharacterSelectionData.ShamanThemeColor;
         else if (selectionData != null && selectionData.HasSelection)
-            creditColor = selectionData.SelectedColor;
+            resourceColor = selectionData.SelectedColor;
         else if (resourceName == "Rage")
-            creditColor = Color.black;
+            resourceColor = Color.black;
         else if (resourceName == "Block")
-            creditColor = Color.white;
+            resourceColor = Color.white;
         else if (resourceName == "Focus")
-            creditColor = new Color(0f, 0.82f, 0.25f, 1f);
+            resourceColor = new Color(0f, 0.82f, 0.25f, 1f);
 
         if (numberOnly)
         {
@@ -330,11 +330,11 @@ public partial class PlayerController : MonoBehaviour
             {
                 resourceNameTmp.text = currentResource.ToString();
                 resourceNameTmp.fontSize = 5f;
-                resourceNameTmp.color = creditColor;
+                resourceNameTmp.color = resourceColor;
                 resourceNameTmp.transform.localPosition = new Vector3(0f, 0.97f, 0f);
                 if (Application.isPlaying)
                 {
-                    if (creditColor.r < 0.25f && creditColor.g < 0.25f && creditColor.b < 0.25f)
+                    if (resourceColor.r < 0.25f && resourceColor.g < 0.25f && resourceColor.b < 0.25f)
                     {
                         // Dark number text needs a bright edge behind it.
                         resourceNameTmp.outlineColor = new Color32(255, 255, 255, 220);
@@ -356,11 +356,11 @@ public partial class PlayerController : MonoBehaviour
             {
                 resourceNameTmp.text = resourceName.ToUpperInvariant();
                 resourceNameTmp.fontSize = 2.5f; // Set back to small text for names
-                resourceNameTmp.color = creditColor;
+                resourceNameTmp.color = resourceColor;
                 resourceNameTmp.transform.localPosition = new Vector3(0f, 0.97f, 0f);
                 if (Application.isPlaying)
                 {
-                    if (creditColor.r < 0.25f && creditColor.g < 0.25f && creditColor.b < 0.25f)
+                    if (resourceColor.r < 0.25f && resourceColor.g < 0.25f && resourceColor.b < 0.25f)
                     {
                         // Dark text needs a bright edge behind it.
                         resourceNameTmp.outlineColor = new Color32(255, 255, 255, 220);
@@ -455,7 +455,7 @@ public partial class PlayerController : MonoBehaviour
                     if (i < currentResource)
                     {
                         sr.gameObject.SetActive(true);
-                        sr.color = creditColor;
+                        sr.color = resourceColor;
                     }
                     else
                     {
