@@ -504,7 +504,7 @@ public partial class PlayerController : MonoBehaviour
             // Keep sprite tinted to the selected class color
             if (spriteRenderer != null)
             {
-                spriteRenderer.color = (applySelectionColor && !lowerSpec.Contains("shaman")) ? selectionData.SelectedColor : UnityEngine.Color.white;
+                spriteRenderer.color = (applySelectionColor && !lowerSpec.Contains("shaman")) ? selectionData.SelectedColor : Color.white;
                 spriteRenderer.transform.localScale = Vector3.one;
             }
 
@@ -572,5 +572,5 @@ public partial class PlayerController : MonoBehaviour
         Debug.Log($"Learned Active Spell: {activeSpell} (ID: {chosenSpellId})");
     }
 
-    public System.Collections.Generic.List<UpgradeOption> AppliedUpgrades => appliedUpgradesList;
+    public List<UpgradeOption> AppliedUpgrades => appliedUpgradesList;
 }
