@@ -54,7 +54,7 @@ private void ApplyLegendaryStatusAoE(Enemy enemy)
                 ? UpgradeId.Item_Legendary_Fire
                 : HasItem(UpgradeId.Item_Legendary_Frost)
                     ? UpgradeId.Item_Legendary_Frost
-                    : (UpgradeId)0;
+                    : UpgradeId.None;
     if (legendary != UpgradeId.Item_Legendary_Dagger && legendary != UpgradeId.Item_Legendary_Fire &&
         legendary != UpgradeId.Item_Legendary_Frost) return;
 
