@@ -428,7 +428,7 @@ public partial class PlayerController : MonoBehaviour
   {
     if (!hasBarricade)
       return;
-    float interval = 1f / (float) (1.0 + 0.30000001192092896 * (double) barricadeSpeedLevel);
+    float interval = BarricadeBaseInterval / (float) (1.0 + 0.30000001192092896 * (double) barricadeSpeedLevel);
     barricadeTimer += Time.deltaTime;
     while (barricadeTimer >= interval)
     {
@@ -446,7 +446,7 @@ public partial class PlayerController : MonoBehaviour
     bool stopOnEnemies = barricadeItemLevel > 0;
     bool fastConstruction = stopOnEnemies && barricadeItemLevel >= 2;
     Vector3 position = foundEnemy.transform.position + Vector3.left * 1.5f;
-    Barricade.Spawn(position, 1 + barricadeHp, 5f, 1 + barricadeDamage, stopOnEnemies, fastConstruction);
+    Barricade.Spawn(position, 1 + barricadeHp, BarricadeDuration, 1 + barricadeDamage, stopOnEnemies, fastConstruction);
   }
 
   private void UpdateImmolate()
