@@ -19,7 +19,7 @@ public class Barricade : MonoBehaviour
     private bool blastOnDestroy;
     private bool isBroken;
 
-    public static void Spawn(Vector3 pos, int hp, float duration, int damage, bool stopOnEnemies, bool fastConstruction)
+    public static void Spawn(Vector3 pos, int hp, float duration, int damage, bool crippleAttackers, bool blastOnDestroy)
     {
         GameObject go = new GameObject("Barricade");
         go.transform.position = pos;
@@ -34,8 +34,8 @@ public class Barricade : MonoBehaviour
         barricade.currentHealth = hp;
         barricade.timer = duration;
         barricade.damage = damage;
-        barricade.cripplesAttackers = stopOnEnemies;
-        barricade.blastOnDestroy = fastConstruction;
+        barricade.cripplesAttackers = crippleAttackers;
+        barricade.blastOnDestroy = blastOnDestroy;
     }
 
     // The first standing barricade just ahead of the gobbo (gobbos walk left).
