@@ -279,13 +279,13 @@ public class StatusEffectManager : MonoBehaviour
             }
         }
 
-        if (coldStacks >= 4)
+        if (coldStacks >= MAX_COLD_BEFORE_FREEZE)
         {
             ApplyFreezeInternal(1f, -1, applyPlayerModifiers, false, source);
             return;
         }
 
-        coldStacks = Mathf.Min(coldStacks + count, 4);
+        coldStacks = Mathf.Min(coldStacks + count, MAX_COLD_BEFORE_FREEZE);
         coldTimer = 5f;
         UpdateMovementSpeedModifier();
     }
@@ -321,7 +321,7 @@ public class StatusEffectManager : MonoBehaviour
         }
         if (enemy != null && enemy.GobboType == GobboType.Boss)
         {
-            ApplyCripple(2f, source);
+            ApplyCripple(Enemy.BossCrippleDuration, source);
         }
         else
         {
