@@ -132,12 +132,12 @@ public class Projectile : MonoBehaviour
         isFocusShot = isFocus;
         this.isRageOverflow = isRageOverflow;
         this.isForkedLightningAttack = isForkedLightningAttack;
-        this.hasTriggeredForkedLightningSparks = false;
+        hasTriggeredForkedLightningSparks = false;
         this.isShamanOverloadChainLightningAttack = isShamanOverloadChainLightningAttack;
         this.isShamanDischargeAttack = isShamanDischargeAttack;
-        this.chainLightningOnHit = false;
-        this.chainLightningBranchesFromShockedTargets = false;
-        this.chainLightningRequiresExistingShock = false;
+        chainLightningOnHit = false;
+        chainLightningBranchesFromShockedTargets = false;
+        chainLightningRequiresExistingShock = false;
         this.isStancePrimed = isStancePrimed;
         this.isBattleShoutPrimed = isBattleShoutPrimed;
         this.isSplitPrimed = isSplitPrimed;
