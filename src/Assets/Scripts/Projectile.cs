@@ -170,7 +170,7 @@ public class Projectile : MonoBehaviour
         // Cache player reference to avoid FindFirstObjectByType on every hit
         cachedPlayer = GameManager.Instance != null ? GameManager.Instance.Player : null;
         if (cachedPlayer == null)
-            cachedPlayer = UnityEngine.Object.FindFirstObjectByType<PlayerController>();
+            cachedPlayer = FindFirstObjectByType<PlayerController>();
 
         // Face the DESTINATION initially (skip if spinning)
         if (!isSpinning)
@@ -326,7 +326,7 @@ public class Projectile : MonoBehaviour
             
             PlayerController playerRef = cachedPlayer;
             int shockStacksBeforeHit = enemy.StatusEffects != null ? enemy.StatusEffects.ShockStacks : 0;
-            System.Collections.Generic.List<Enemy> secondaryShockChainTargets = null;
+            List<Enemy> secondaryShockChainTargets = null;
             bool attemptedPlayerShockChain = false;
 
             if (damage > 0)
