@@ -23,7 +23,7 @@ public class Projectile : MonoBehaviour
 
     private Vector2 direction = Vector2.right;
     private float rotationOffset = 0f;
-    private bool overrideAngleBool = false;
+    private bool overridesAngle = false;
     private int chainCount = 0;
     private Transform homingTarget = null;
     private HashSet<int> hitEnemies = new HashSet<int>();
@@ -153,7 +153,7 @@ public class Projectile : MonoBehaviour
             damageSource = DamageSource.Spell;
         }
         rotationOffset = overrideAngle ? (rotateClockwise ? -90f : 90f) : 0f;
-        overrideAngleBool = overrideAngle;
+        overridesAngle = overrideAngle;
         isChainProjectile = isChain;
         
         if (sourceEnemy != null)
@@ -219,7 +219,7 @@ public class Projectile : MonoBehaviour
                  spinDirection = -1f; // Counter-Clockwise
              }
              
-             overrideAngleBool = true;
+             overridesAngle = true;
         }
 
         if (cachedPlayer != null && cachedPlayer.SelectionData != null && cachedPlayer.SelectionData.SelectedSpec == "Fire" && cachedPlayer.HasItem(UpgradeId.Item_Chain))
@@ -293,7 +293,7 @@ public class Projectile : MonoBehaviour
             }
 
             // ApplyOverrideAngle
-            if (overrideAngleBool && !isSpinning)
+            if (overridesAngle && !isSpinning)
             {
                  float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
                  transform.rotation = Quaternion.Euler(0, 0, angle + rotationOffset);
@@ -499,7 +499,7 @@ public class Projectile : MonoBehaviour
         }
     }
 
-    private void ApplySplashDamage(Enemy source, int splashDamage, DamageSource sourceType, bool appliesBurn, float radius)
+    private void ApplySplashDamage(Enemy source, int splashDamage, DamageSource sourceType, bool applyBurn, float radius)
     {
         int count = Physics2D.OverlapCircleNonAlloc(source.transform.position, radius, aoeHitBuffer);
         // Retry with resize if buffer was full
@@ -519,7 +519,7 @@ public class Projectile : MonoBehaviour
                     e.TakeDamage(splashDamage, null, sourceType);
                 }
 
-                if (appliesBurn)
+                if (applyBurn)
                 {
                     e.StatusEffects.ApplyBurn(1, applyPlayerModifiers: false, source: DamageSource.Spell);
                 }
@@ -527,7 +527,7 @@ public class Projectile : MonoBehaviour
         }
 
         // Visual effect for AOE
-        if (splashDamage > 0 || appliesBurn)
+        if (splashDamage > 0 || applyBurn)
         {
             AreaDamageIndicator.Show(source.transform.position, radius, Color.white, cachedPlayer != null ? cachedPlayer.circle : null);
         }
