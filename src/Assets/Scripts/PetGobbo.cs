@@ -129,7 +129,7 @@ public class PetGobbo : MonoBehaviour
     private Enemy FindRandomEnemy()
     {
         List<Enemy> closeEnemies = new List<Enemy>();
-        float newMaxX = enemyTargetEdgeDistance; 
+        float maxTargetX = enemyTargetEdgeDistance; 
         Vector2 playerPosition = player.transform.position;
 
         // Filter enemies
@@ -137,7 +137,7 @@ public class PetGobbo : MonoBehaviour
         {
             if (e != null && e.gameObject.activeInHierarchy && !e.IsDead && e.CurrentHealth > 0)
             {
-                if (e.transform.position.x <= newMaxX) 
+                if (e.transform.position.x <= maxTargetX) 
                     closeEnemies.Add(e);
             }
         }
