@@ -34,7 +34,7 @@ public class CastleProjectile : MonoBehaviour
         ProjectileRegistry.Unregister(this);
     }
 
-    public void Setup(Vector2 direction, Transform target, int damage, bool appliesBurn, bool appliesCold, bool appliesCripple = false, bool appliesPoison = false, bool spins = false, UpgradeId activeitem = UpgradeId.None, int activeitemlvl = 0, DamageSource source = DamageSource.CastleArrow)
+    public void Setup(Vector2 direction, Transform target, int damage, bool appliesBurn, bool appliesCold, bool appliesCripple = false, bool appliesPoison = false, bool spins = false, UpgradeId item = UpgradeId.None, int itemLevel = 0, DamageSource source = DamageSource.CastleArrow)
     {
         damageSource = source; // Default source for Castle projectiles is CastleArrow, but this can be overridden if needed
         this.direction = direction.normalized;
@@ -44,8 +44,8 @@ public class CastleProjectile : MonoBehaviour
         this.appliesCold = appliesCold;
         this.appliesCripple = appliesCripple;
         this.appliesPoison = appliesPoison;
-        activeItemLevel = activeitemlvl;
-        activeItem = activeitem;
+        activeItemLevel = itemLevel;
+        activeItem = item;
         chainsUsed = 0;
         hitEnemies.Clear();
         this.spins = spins;
@@ -105,10 +105,10 @@ public class CastleProjectile : MonoBehaviour
         return Mathf.Max(1, (int)System.Math.Round(value * 0.5, System.MidpointRounding.AwayFromZero));
     }
 
-    private Enemy FindNextChainTarget(float closestDistance = 10f)
+    private Enemy FindNextChainTarget(float range = 10f)
     {
         Enemy nextEnemy = null;
-        float nearestSqrDistance = closestDistance * closestDistance;
+        float nearestSqrDistance = range * range;
 
         foreach (Enemy enemy in EnemyRegistry.ActiveEnemies)
         {
@@ -123,10 +123,10 @@ public class CastleProjectile : MonoBehaviour
             }
 
             Vector2 toEnemy = (Vector2)transform.position - (Vector2)enemy.transform.position;
-            float distance = toEnemy.sqrMagnitude;
-            if (distance < nearestSqrDistance)
+            float sqrDistance = toEnemy.sqrMagnitude;
+            if (sqrDistance < nearestSqrDistance)
             {
-                nearestSqrDistance = distance;
+                nearestSqrDistance = sqrDistance;
                 nextEnemy = enemy;
             }
         }
