@@ -105,7 +105,7 @@ public class CastleProjectile : MonoBehaviour
         return Mathf.Max(1, (int)System.Math.Round(value * 0.5, System.MidpointRounding.AwayFromZero));
     }
 
-    private Enemy FindNextChainTarget(float range = 10f)
+    private Enemy FindNextChainTarget(float range = ChainRange)
     {
         Enemy nextEnemy = null;
         float nearestSqrDistance = range * range;
