@@ -242,7 +242,7 @@ public class Glacier : MonoBehaviour
             }
     }
 
-    public void TakeDamage(float dmg, Enemy attacker = null, int SpellDamage = 0)
+    public void TakeDamage(float dmg, Enemy attacker = null, int spellDamage = 0)
     {
         if (attacker != null)
         {
@@ -255,7 +255,7 @@ public class Glacier : MonoBehaviour
             if (!attackerDamageTimers.TryGetValue(attacker, out nextAllowedDamageTime) ||
                 Time.time >= nextAllowedDamageTime)
             {
-                attacker.TakeDamage(1 + SpellDamage, null, DamageSource.Spell);
+                attacker.TakeDamage(1 + spellDamage, null, DamageSource.Spell);
                 attackerDamageTimers[attacker] = Time.time + AttackerDamageInterval;
             }
         }
