@@ -201,8 +201,8 @@ public class treescript : MonoBehaviour
         Vector3 startScale = transform.localScale;
         
         // Random direction (-1 or 1) for Left or Right
-        float randomY = Random.value > 0.5f ? 1f : -1f;
-        float targetXRotation = (randomY * 60f); 
+        float fallSide = Random.value > 0.5f ? 1f : -1f;
+        float targetZRotation = (fallSide * 60f); 
 
         // Start from the current rotation
         Quaternion startRotation = transform.rotation;
@@ -217,7 +217,7 @@ public class treescript : MonoBehaviour
             
             // Fade Visuals and Fall strictly to Angle
             SetAlpha(alpha);
-            transform.rotation = Quaternion.Lerp(startRotation, Quaternion.Euler(0f, 0f, targetXRotation), t);
+            transform.rotation = Quaternion.Lerp(startRotation, Quaternion.Euler(0f, 0f, targetZRotation), t);
             
             // Slight shrink to not look too blocky (scale drop)
             transform.localScale = startScale * (1f - (t * 0.1f));
