@@ -65,7 +65,7 @@ public class treespawner : MonoBehaviour
         x += Random.Range(-0.2f, 0.2f);
         y += Random.Range(-0.2f, 0.2f);
 
-        GameObject tree = Instantiate(
+        Instantiate(
             treePrefab,
             new Vector3(x, y, 0),
             Quaternion.identity,
