@@ -443,10 +443,10 @@ public partial class PlayerController : MonoBehaviour
     if (foundEnemy == null)
       return;
     int barricadeItemLevel = GetHeldItemLevel(UpgradeId.Item_Barricade);
-    bool stopOnEnemies = barricadeItemLevel > 0;
-    bool fastConstruction = stopOnEnemies && barricadeItemLevel >= 2;
+    bool crippleAttackers = barricadeItemLevel > 0;
+    bool blastOnDestroy = crippleAttackers && barricadeItemLevel >= 2;
     Vector3 position = foundEnemy.transform.position + Vector3.left * 1.5f;
-    Barricade.Spawn(position, 1 + barricadeHp, BarricadeDuration, 1 + barricadeDamage, stopOnEnemies, fastConstruction);
+    Barricade.Spawn(position, 1 + barricadeHp, BarricadeDuration, 1 + barricadeDamage, crippleAttackers, blastOnDestroy);
   }
 
   private void UpdateImmolate()
