@@ -512,7 +512,7 @@ public class Enemy : MonoBehaviour
         currentHealthText.rectTransform.offsetMax = Vector2.zero;
     }
 
-    public void TakeDamage(int damage, System.Nullable<Vector3> hitPosition = null, DamageSource source = DamageSource.Other)
+    public void TakeDamage(int damage, Vector3? hitPosition = null, DamageSource source = DamageSource.Other)
     {
         if (isDead) return;
         if (damage <= 0) return;

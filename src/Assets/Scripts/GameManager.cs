@@ -2653,7 +2653,7 @@ public class GameManager : MonoBehaviour
                 return true;
 
             case UpgradeId.Roguelite_SpellCooldown:
-                return player.SpellCooldown - (1f + 0 * 0.8f) <= 3f;
+                return player.SpellCooldown - 1f <= 3f;
 
             case UpgradeId.Roguelite_SpellDuration:
             case UpgradeId.Roguelite_SpellAoe:

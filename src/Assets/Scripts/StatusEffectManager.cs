@@ -23,7 +23,7 @@ public class StatusEffectManager : MonoBehaviour
     public bool isPermanentMaxPoison = false; // Dagger Legendary tag
 
     // Burn
-    private int burnStacks = 0; // Now 0 to 2 stacks for thermite
+    private int burnStacks = 0; // 0 to 2 stacks for thermite
     private DamageSource burnSource = DamageSource.Resource;
     private float burnDecayTimer = 0f;
     private float burnDurationTimer = 0f;
@@ -156,7 +156,7 @@ public class StatusEffectManager : MonoBehaviour
             if (coldStacks > 0)
                 sb.Append($"<color=#3399FF>{coldStacks}</color> "); // Cold Blue
             if (shockStacks > 0)
-                sb.Append($"<color=#{"66CCFF"}>{shockStacks}</color> "); // Shaman Cyan
+                sb.Append($"<color=#66CCFF>{shockStacks}</color> "); // Shaman Cyan
             if (isFrozen)
                 sb.Append("<color=#00FFFF>1</color> "); // Bright Cyan for Frozen
             if (isCrippled)

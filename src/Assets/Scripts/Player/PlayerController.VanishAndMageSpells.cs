@@ -539,7 +539,7 @@ public partial class PlayerController : MonoBehaviour {
             }
         }
         GameObject glacierObj = new GameObject("GlacierObstacle") {
-            transform = { position = targetPos, localScale = new Vector3(1f * 1.07f, 1f * 1.07f, 1f) }
+            transform = { position = targetPos, localScale = new Vector3(1.07f, 1.07f, 1f) }
         };
         SpriteRenderer gSr = glacierObj.AddComponent<SpriteRenderer>();
         gSr.sprite = glacier;

@@ -118,7 +118,7 @@ public partial class PlayerController : MonoBehaviour
         Sprite bladeSprite = whirlwind;
         GameObject frenzyObj = new GameObject("FrenzyVisual");
         frenzyObj.transform.SetParent(transform, worldPositionStays: false);
-        frenzyObj.transform.localPosition = new Vector3(0.02f, -0.02f, Vector3.zero.z);
+        frenzyObj.transform.localPosition = new Vector3(0.02f, -0.02f, 0f);
         frenzyObj.transform.localScale = new Vector3(0.6f, 0.6f, 1f);
         GameObject auraObj = new GameObject("Aura");
         auraObj.transform.SetParent(frenzyObj.transform, worldPositionStays: false);
@@ -363,10 +363,10 @@ public partial class PlayerController : MonoBehaviour
             if (arrowVisualTimer >= 0.05f && VisualSettings.ShowAnimations)
             {
                 arrowVisualTimer = 0f;
-                Vector3 randOffset = Random.insideUnitCircle * (radius * 1.0f);
+                Vector3 randOffset = Random.insideUnitCircle * radius;
                 Vector3 startPos = centerPos + randOffset;
                 GameObject arrowObj = new GameObject("FallingArrow");
-                arrowObj.transform.position = startPos + new Vector3(0f, 0f, 0f);
+                arrowObj.transform.position = startPos;
                 arrowObj.transform.localScale = new Vector3(0.12f, 0.8f, 1f);
                 arrowObj.transform.localRotation = Quaternion.Euler(0f, 0f, 15.0f);
                 SpriteRenderer arrowSr = arrowObj.AddComponent<SpriteRenderer>();

@@ -198,7 +198,7 @@ public partial class PlayerController : MonoBehaviour
     // TreeGate Visual State
     float wobbleTimer = 0f;
 
-    // New Item Primed States
+    // Item Primed States
     bool stancePrimedAttack = false;
     bool battleShoutPrimedAttack = false;
     bool shieldBashPrimedAttack = false;
